@@ -18,6 +18,10 @@ using System.Threading.Tasks;
 namespace VelvoRo {
 public class Engine : IDisposable {
  public const int DiscoveryPort=45871,MaximumFrame=65536;
+ /// <summary>
+ /// The expiry at the default interval of five seconds (see AnnounceLoop).
+ /// </summary>
+ public const int PEER_TIMEOUT_SECONDS=20;
  readonly object gate=new object();
  readonly bool allowBroadcast;
  readonly Options options;

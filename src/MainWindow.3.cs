@@ -155,7 +155,7 @@ public partial class MainWindow : Form
     {
         // With a manual recipient only that peer is affected; otherwise all listed peers are,
         // taken as a snapshot because the loop changes entries.
-        foreach (var id in manual != null ? new[] { manual.Id } : peers.Select(p => p.Id).ToArray())
+        foreach (var id in manual != null ? new[] { manual.Id } : engine.Peers().Select(p => p.Id).ToArray())
             foreach (var entry in entries.Where(e => e.Peer == id && e.Ring).ToArray())
             {
                 // History is saved and redrawn after each removal, so if a save fails partway, the
@@ -233,11 +233,11 @@ public partial class MainWindow : Form
     void SetupFiles(ToolStripMenuItem file)
     {
         fileSendItem = new ToolStripMenuItem("Datei/en &senden…") { ShortcutKeys = Keys.S | Keys.Shift | Keys.Control };
-        fileSendItem.Click += async (s, e) => await ChooseAndSendFiles();
+        fileSendItem.Click += async (s, e) => await SendFileAsync(false);
         fileCancelItem = new ToolStripMenuItem("Dateiversand abbre&chen") { Enabled = false };
         fileCancelItem.Click += (s, e) => CancelFileSend();
         folderSendItem = new ToolStripMenuItem("&Ordner senden…") { ShortcutKeys = Keys.O | Keys.Shift | Keys.Control };
-        folderSendItem.Click += async (s, e) => await ChooseAndSendFiles(true);
+        folderSendItem.Click += async (s, e) => await SendFileAsync(true);
         file.DropDownItems.Add(fileSendItem);
         file.DropDownItems.Add(folderSendItem);
         file.DropDownItems.Add(fileCancelItem);
@@ -479,135 +479,9 @@ public partial class MainWindow : Form
         return completion.Task;
     }
 
-    async Task<DialogResult> ShowTransferOutcome(bool incoming, bool success, string description, string details, bool canRetry)
-    {
-        // A report must not open over a dialog that is still up; this polls every 25 ms off the UI
-        // thread until dialogDepth drops to zero, so it never blocks the message loop.
-        if (dialogDepth > 0)
-            await Task.Run(async () => { while (dialogDepth > 0) await Task.Delay(25); });
-
-        DialogResult result = DialogResult.OK;
-        // The report is shown via BeginInvoke so it runs as its own message, and the gate lets
-        // this method await its closing without blocking the UI thread.
-        using (var gate = new ManualResetEventSlim(false))
-        {
-            BeginInvoke(new Action(() =>
-            {
-                try
-                {
-                    Restore();
-                    using (var report = new TransferReportForm(incoming, success, description, details, canRetry))
-                        result = report.ShowDialog(this);
-                }
-                catch (Exception exception)
-                {
-                    // When the report cannot be shown, success still counts as OK and failure as
-                    // Cancel, so a retry is never started from a dialog the user did not see.
-                    result = success ? DialogResult.OK : DialogResult.Cancel;
-                    MessageBox.Show(this, "Der Ergebnisdialog konnte nicht angezeigt werden: " + exception.Message,
-                        "BelbeTra-Chat – Dateien", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }
-                finally { gate.Set(); }
-            }));
-            await Task.Run(() => gate.Wait());
-        }
-        return result;
-    }
-
     void SetupResultDialogs()
     {
-        engine.FileResult += result => Ui(async () =>
-        {
-            var receiving = result.Incoming;
-            if (result.Success)
-            {
-                SetStatus(result.Summary);
-                await ShowTransferOutcome(receiving, true, result.Summary, "Das Programm fährt erst fort, wenn OK gedrückt wird.", false);
-                return;
-            }
-
-            string destination;
-            try { destination = TransferFiles.Target(result.Offer); }
-            catch (Exception exception) { destination = "konnte nicht bestimmt werden: " + exception.Message; }
-            // A received payload remains at this recipient. Offering the button would
-            // request it again and waste the sender's bandwidth.
-            var retry = !receiving && result.Cancelled && result.Offer != null && manual == null;
-            var failure = receiving ? "Der Dateiempfang wurde abgebrochen. Empfangene Ordner und Dateien wurden entfernt."
-                : "Der Dateiversand wurde abgebrochen. Bereits empfangene Ordner und Dateien wurden auf den Folgeempfängern entfernt; die übrigen Empfänger wurden daher nicht beendet."
-                + (retry ? " Alle bereits Versorgten werden bei einem neuen Versuch automatisch übersprungen." : "");
-            SetStatus(failure);
-            var dialogResult = await ShowTransferOutcome(receiving, false, failure,
-                (result.ErrorCode == 0 || (!receiving && result.Cancelled && result.Offer != null) ? "" : "Fehlercode: " + result.ErrorCode + "\r\n\r\n") +
-                "Ziel auf diesem Gerät: " + destination + "\r\n\r\nDetails:\r\n" + result.Detail, retry);
-            if (dialogResult != DialogResult.Yes || !retry) return;
-            // The failed offer's manual recipient is restored and the selection cleared, so the
-            // retry goes to the same recipient.
-            manual = result.Offer.Manual;
-            selected = null;
-            Render();
-            await ChooseAndSendFiles(result.Offer.Scope == FileTransferScope.EntireFolder);
-        });
-    }
-
-    async Task ChooseAndSendFiles(bool entireFolder = false)
-    {
-        var target = manual ?? selected;
-        if (target == null)
-        {
-            // Opening the chooser never announces to this recipient; the notice
-            // and the payload are committed together only after a real selection.
-            using (var dialog = new OpenFileDialog
-            {
-                Title = "Dateien für den Versand auswählen",
-                Filter = "Alle Dateien (*.*)|*.*",
-                Multiselect = true,
-                CheckFileExists = true
-            })
-            {
-                // Without a recipient the chooser opens first; nothing is announced unless at
-                // least one file was picked.
-                if (Dialog(dialog) != DialogResult.OK || dialog.FileNames.Length == 0) return;
-                // The recipient is taken from the typed text; if it does not resolve, the chosen
-                // files are dropped.
-                manual = target = Resolve(input.Text.Trim());
-                if (target == null) return;
-                Render();
-                engine.SendFiles(target, dialog.FileNames,
-                    entireFolder ? FileTransferScope.EntireFolder : FileTransferScope.Selection);
-            }
-            return;
-        }
-        // Keep the sender's workflow alive when the first notice is not confirmed.
-        await engine.AnnounceFileClear(target, described: true);
-        // The announcement is awaited, and the connection may have been lost in the meantime.
-        if (!engine.Online) return;
-        if (fileCancel != null)
-        {
-            using (var busy = new Form
-            {
-                Text = "BelbeTra-Chat – Dateiversand",
-                Width = 430,
-                Height = 210,
-                StartPosition = FormStartPosition.CenterParent,
-                AutoScaleMode = AutoScaleMode.Dpi,
-                AutoScaleDimensions = new SizeF(96, 96)
-            })
-            {
-                var message = new Label { Left = 15, Top = 15, Width = 380, Height = 105, Text = "Bitte noch einen Moment warten; gerade steht ein Dateiversand bereit." };
-                var cancel = new Button { Left = 185, Top = 132, Width = 120, Text = "Dateiv&ersand" };
-                var publish = new Button { Left = 45, Top = 132, Width = 120, Text = "&Versenden" };
-                var close = new Button { Left = 320, Top = 132, Width = 85, Text = "S&chließen", DialogResult = DialogResult.Cancel };
-                // Setting DialogResult to None stops Close from counting as Cancel.
-                cancel.Click += (s, e) => { CancelFileSend(); busy.DialogResult = DialogResult.None; busy.Close(); };
-                publish.Click += (s, e) => { publish.Enabled = false; engine.StartAnnouncedFileSend(); busy.Close(); };
-                busy.Controls.AddRange(new Control[] { message, publish, cancel, close });
-                busy.CancelButton = close;
-                Dialog(busy);
-                return;
-            }
-        }
-        engine.SendFiles(target, (entireFolder ? "Ordner senden – " : "Dateien senden – ") + target.Name,
-            entireFolder ? FileTransferScope.EntireFolder : FileTransferScope.Selection);
+        engine.FileResult += result => Ui(() => receiveFilesMainAsync(result));
     }
 
     void VoiceStatus(string text)
@@ -678,43 +552,8 @@ public partial class MainWindow : Form
             else SetStatus("An dieser Stelle steht keine Sprachnachricht.");
         };
 
-        // Poll recording length, the receiver countdown and optional Caps Lock hold.
-        voiceTimer.Tick += async (s, e) =>
-        {
-            if (voiceStarting) return;
-            if (voiceRecorder != null)
-            {
-                VoiceStatus("Aufnahme: " + ((int)voiceRecorder.Seconds).ToString());
-                if (voiceRecorder.PreviewAvailable) voiceRecorder.PreviewLevels();
-                // A shortcut may be delivered before KeyUp. Keep recording only while
-                // the response window still belongs to that initial press.
-                if (voiceByHold && voiceHold.IsDown("shortcut") && !voiceHold.ActionPending)
-                    voiceHold.Begin(4.2, voiceClock.ElapsedMilliseconds);
-                if (voiceRecorder.Seconds >= VoiceData.MaximumSeconds) await FinishVoice();
-                return;
-            }
-            if (voiceReceiving != null)
-            {
-                var itemId = voiceReceiving.Item1;
-                // Remaining seconds are rounded up and floored at 0; example: 10 s announced, 3.4
-                // s elapsed, reads 7.
-                VoiceStatus("Gegenstelle zeichnet auf: " + Math.Max(0, (int)Math.Ceiling(voiceReceiving.Item3 - DateTime.UtcNow.Subtract(voiceReceiving.Item2).TotalSeconds)));
-                foreach (var line in history.Lines)
-                    if ((line.Entry.Id == itemId || line.Entry.RequestId == itemId) && line.Entry.Incoming && !line.Entry.Ring &&
-                        line.Entry.VoiceDuration > 0 && line.Entry.VoiceFile == null)
-                    {
-                        line.Material = null;
-                        line.Text = VoiceMaterial(line.Entry).ToString();
-                        break;
-                    }
-                // The countdown is dropped two seconds after its end even if no recording arrived,
-                // so the status does not stay stuck.
-                if (DateTime.UtcNow > voiceReceiving.Item3.AddSeconds(2)) voiceReceiving = null;
-                return;
-            }
-            if (voiceByHold && voiceHold.IsDown("capslock") && voiceHold.Held &&
-                options.VoiceHoldEnabled && VoiceEligible()) await BeginVoice(true);
-        };
+        // Poll the recording and the held Ctrl key.
+        voiceTimer.Tick += (s, e) => VoiceHoldTick();
         voiceTimer.Start();
 
         // Losing the foreground cannot rely on a window KeyUp delivered after focus has moved.
@@ -738,22 +577,8 @@ public partial class MainWindow : Form
         else if (!voiceHold.Held)
         {
             // Key-up finishes; releasing before the delayed start completes discards the recording.
-            if (voiceStarting) CancelRecording(false); else _ = FinishVoice();
+            if (voiceStarting) CancelRecording(false); else _ = StopVoiceRecordingForSendAsync();
         }
-    }
-
-    async Task ToggleVoice()
-    {
-        if (voiceRecorder == null && !voiceStarting) await BeginVoice(false);
-        else await FinishVoice();
-    }
-
-    async Task BeginVoice(bool held)
-    {
-        // A keyboard press must never block the dedicated Windows input thread.
-        voiceByHold = held;
-        if (held) voiceHold.Arm("capslock", voiceClock.ElapsedMilliseconds);
-        await StartVoice();
     }
 
     void ResetRecordButton()
@@ -781,38 +606,6 @@ public partial class MainWindow : Form
         {
             SetStatus("Sprachaufnahme verworfen; nichts gesendet.");
             if (announce) output.Notice("Sprachaufnahme verworfen.");
-        }
-    }
-
-    async Task FinishVoice()
-    {
-        if (voiceRecorder == null) return;
-        var recorder = voiceRecorder;
-        var wait = recorder.Stop();
-        // Cleared before waiting so timer ticks and key events cannot stop the same recorder
-        // twice.
-        voiceRecorder = null;
-        await Task.Run(wait.Wait);
-        try
-        {
-            SaveIdentity();
-            var data = recorder.Encode();
-            // Rounded to whole seconds; example: 4.5 gives 5, 4.49 gives 4.
-            var duration = (int)Math.Floor(data.Duration + 0.5);
-            // A menu shortcut may be actuated after release but before this cleanup.
-            // Record that delay even if its transfer finishes faster than one tick.
-            if (!voiceByHold && voiceClock.ElapsedMilliseconds - recordStarted > 650)
-                SetStatus("Aufnahme beendet und gesendet (" + duration.ToString() + " Sekunden).");
-            await SendRecordedVoice(data);
-        }
-        catch (Exception exception)
-        {
-            SetStatus("Sprachnachricht konnte nicht erstellt werden: " + exception.Message);
-        }
-        finally
-        {
-            recorder.Dispose();
-            ResetRecordButton();
         }
     }
 
@@ -864,27 +657,8 @@ public partial class MainWindow : Form
         Render();
         if (!ViewingConversation(entry.Peer)) NotifyUnread(entry);
         SetStatus("Sprachnachricht von " + entry.Name + " empfangen.");
-        _ = IncomingVoice(entry);
+        _ = QueueVoiceEntryAsync(entry);
     }
 
-    async Task IncomingVoice(Entry entry)
-    {
-        VoiceStatus(entry.Name + " hat eine neue Sprachnachricht eingefügt.");
-        if (options.VoiceNotifications || options.VoiceAutomatic)
-            output.Announce(entry.Name + " hat eine neue Sprachnachricht eingefügt.", VoiceNotificationPlaybackAvailable);
-        // The short pause lets the spoken notice start before any audio plays over it.
-        await Task.Delay(450);
-        try
-        {
-            // Do not hide a focus-stealing screen reader announcement under audio.
-            if (options.VoiceAutomatic && this.Visible && this.ContainsFocus && dialogDepth == 0)
-                PlayVoice(entry, false);
-        }
-        catch (Exception exception)
-        {
-            // The recording is already saved; do not turn local playback failure into a receive error.
-            SetStatus("Sprachnachricht gespeichert, aber nicht wiedergegeben: " + exception.Message);
-        }
-    }
 }
 }

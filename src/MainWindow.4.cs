@@ -21,41 +21,6 @@ using System.Diagnostics;
 
 namespace VelvoRo {
  public partial class MainWindow : Form {
-  async Task PlayVoice(Entry entry, bool manualPlay) {
-   Entry base_entry = entry.Original ?? entry;
-   // Each call bumps the playback epoch before stopping the previous player, so anything still
-   // tied to an older epoch can tell it has been superseded.
-   long epoch = Interlocked.Read(ref playbackEpoch) + 1;
-   Interlocked.Exchange(ref playbackEpoch, epoch);
-   StopVoicePlayback();
-   string source = engine.Voice(entry).Result;
-   if(source == "") throw new Exception("Sprachnachricht noch nicht vorhanden.");
-   if(options.VoiceAnnounce) output.Say("Sprachnachricht von " + base_entry.Name + ".");
-   CancellationTokenSource cancellation = new CancellationTokenSource();
-   // Linking to voiceLife lets DisposeVoice cancel this playback's delay and stop its sound when
-   // the window shuts down.
-   using(voiceLife.Token.Register(cancellation.Cancel)) {
-    Stopwatch time = Stopwatch.StartNew();
-    Task announcement = options.VoiceAnnounce ? Task.Delay(options.VoiceAnnouncementPause, cancellation.Token) : Task.FromResult(0);
-    // Playback runs on a worker thread so the announcement delay below can be awaited
-    // independently; cancelling the token stops the player through StopVoicePlayback, and any
-    // failure opening or playing the archive is swallowed so a broken file never faults the
-    // caller.
-    using(cancellation.Token.Register(StopVoicePlayback)) Task.Run(() => { try { using(ZipArchive archive = new ZipArchive(File.OpenRead(source))) { ZipArchiveEntry item = archive.GetEntry("audio.wav"); if(item != null) { MemoryStream bytes = new MemoryStream(); using(Stream stream = item.Open()) stream.CopyTo(bytes); bytes.Position = 0; SoundPlayer player = new SoundPlayer(bytes); voicePlayer = player; try { player.PlaySync(); } finally { if(ReferenceEquals(voicePlayer, player)) voicePlayer = null; player.Dispose(); bytes.Dispose(); } } } } catch {} }, cancellation.Token);
-    await announcement.ConfigureAwait(false);
-    // Elapsed time is credited at 20 characters per second, rounded up; 2.1 seconds adds 42. The
-    // Math.Max keeps the count from ever going down.
-    entry.VoiceChars += Math.Max(0, (int)Math.Ceiling(time.Elapsed.TotalSeconds * 20));
-   }
-   // Only automatic playback with auto-play enabled marks the message as played; a manual replay
-   // leaves the flag as it was.
-   if(!manualPlay && options.VoiceAutoPlay) entry.VoicePlayed = true;
-   SaveHistory();
-   // The caret position is restored after re-rendering, clamped to the new text length, so a
-   // screen reader user keeps their place in the history.
-   Ui(() => { int anchor = history.SelectionStart; RenderHistory(); history.SelectionStart = Math.Min(anchor, history.TextLength); });
-  }
-
   void StopVoicePlayback() {
    Interlocked.Increment(ref playbackEpoch);
    if(voicePlayer != null) try { voicePlayer.Stop(); } catch {}
@@ -117,19 +82,6 @@ namespace VelvoRo {
    }
   }
 
-  async Task ResendVoice(Entry original) {
-   // StopRecording doubles as a re-entry guard here, so a second resend is ignored while one
-   // recording is running.
-   if(StopRecording) return; else StopRecording = true;
-   CancellationTokenSource cancellation = CancelRecording(true);
-   try {
-    // Cancellation is checked on both the source and its token after recording, so a cancelled
-    // recording is never sent.
-    string file; int seconds = await RecordVoice(cancellation.Token, out file).ConfigureAwait(false); if(cancellation.IsCancellationRequested || cancellation.Token.IsCancellationRequested) return;
-    await Resend(original, file, seconds).ConfigureAwait(false); output.Notify("Sprachnachricht wird erneut gesendet.");
-   } catch(Exception e) { if(!cancellation.IsCancellationRequested) ShowBusy(e); } finally { StopRecording = false; }
-  }
-
   void AddVoiceSettings(FlowLayoutPanel panel,List<Action> save) {
    panel.Controls.Add(new Label {Text="Sprachnachrichten",AutoSize=true});
    CheckBox hold=new CheckBox{Text="Aufnahme mit gehaltener linker oder rechter Strg-Taste",Checked=options.VoiceHoldEnabled,AutoSize=true};
@@ -158,7 +110,7 @@ namespace VelvoRo {
   /// 162 and 163 are the Windows virtual key codes for left and right Control.
   /// </summary>
   int RingHotkeyKey() { return options.RingKeySide == "Links" ? 162 : 163; }
-  void RingFromHotkey(){Ui(() => RingAll());}
+  void RingFromHotkey(){Ui(() => ringPeers());}
   void SettingsMenu(object s, EventArgs e){Settings();}
   void ManualMenu(object s, EventArgs e){Manual();}
   void DesktopMenu(object s, EventArgs e){CreateDesktopLink();}
@@ -167,7 +119,7 @@ namespace VelvoRo {
   void HelpMenu(object s, EventArgs e){Help();}
   void VersionsMenu(object s, EventArgs e){ShowVersionHistory();}
   void UpdatesMenu(object s, EventArgs e){OpenUpdates(null);}
-  async void RingButton(object s, EventArgs e) { await RingAll(); }
+  async void RingButton(object s, EventArgs e) { await ringPeers(); }
   void PeopleChanged(object s, EventArgs e) {
    if (refreshing || people.SelectedItem is string) return;
    manual = null;
@@ -184,7 +136,7 @@ namespace VelvoRo {
   void OnlineClick(object s, EventArgs e) { SwitchOnline(); }
   void BringFront(object s, EventArgs e) { RestoreParticipants(); }
   void SettingsClick(object s, EventArgs e) { Restore(); Settings(); }
-  async void RingClick(object s, EventArgs e) { await RingAll(); }
+  async void RingClick(object s, EventArgs e) { await ringPeers(); }
   void OnlineMenu(object s, EventArgs e) { SwitchOnline(); }
   void ExitClick(object s, EventArgs e) { Quit(); }
   void TrayDouble(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) RestoreParticipants(); }

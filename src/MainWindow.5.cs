@@ -12,65 +12,6 @@ namespace VelvoRo
 {
     public partial class MainWindow : Form
     {
-            private async void startupUpdateCheckerMainAsync()
-            {
-                if (options.AutoCheckUpdates)
-                {
-                    try
-                    {
-                        ReleaseInfo release = await Task.Run(latestRelease);
-
-                        // The option is read again because it may have been switched off while the
-                        // release lookup ran; skipped versions are never offered.
-                        if (!quitting && !IsDisposed && !startupUpdateHandled && options.AutoCheckUpdates && release.NewerThan("0.6.16") && Updates.Skipped() != release.version)
-                        {
-                            // Show the offer one second later, from a UI-thread timer, rather than
-                            // straight after the background check returns.
-                            startupUpdateOffer = new System.Windows.Forms.Timer();
-                            startupUpdateOffer.Interval = 1000;
-                            startupUpdateOffer.Tick += async delegate
-                            {
-                                // Stop and dispose first so the offer fires at most once and the
-                                // field no longer points at a disposed timer.
-                                startupUpdateOffer.Stop();
-                                startupUpdateOffer.Dispose();
-                                startupUpdateOffer = null;
-
-                                // Everything is checked again at tick time, because the window may
-                                // have closed, been minimised or already offered an update during
-                                // the delay.
-                                if (!quitting && !IsDisposed && !startupUpdateHandled && Visible && !WindowState.Equals(FormWindowState.Minimized))
-                                {
-                                    // Set before awaiting the dialog so that a second offer path
-                                    // cannot open another one while this one is still on screen.
-                                    startupUpdateHandled = true;
-                                    DialogResult choice = await Updates.Offer(this, release);
-
-                                    if (choice == DialogResult.Yes)
-                                    {
-                                        quitAppForUpdate();
-                                    }
-                                    else if (choice == DialogResult.Abort)
-                                    {
-                                        // Abort turns automatic checking off and saves it, so
-                                        // later startups make no check at all.
-                                        options.AutoCheckUpdates = false;
-                                        options.Save();
-                                    }
-                                }
-                            };
-                            startupUpdateOffer.Start();
-                        }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Write("Update", ex);
-                    }
-                }
-            }
         /// <summary>
         /// Any exception from the send counts as an unconfirmed ring instead of aborting the whole
         /// broadcast.
@@ -107,7 +48,7 @@ namespace VelvoRo
 
             // Only peers seen within the engine timeout count as online; stale entries would lower
             // the confirmed count.
-            Peer[] peers = engine.Peers().Where(p => (DateTime.UtcNow - p.LastSeen).TotalSeconds <= VelvoRo.Engine.PEER_TIMEOUT_SECONDS).ToArray();
+            Peer[] peers = engine.Peers().Where(p => (DateTime.UtcNow - p.Seen).TotalSeconds <= VelvoRo.Engine.PEER_TIMEOUT_SECONDS).ToArray();
             if (peers.Length == 0)
             {
                 SetStatus("Keine Online-Teilnehmer für den Telefonruf gefunden.");
@@ -133,14 +74,13 @@ namespace VelvoRo
                 ringing = false;
             }
         }
-            private async void sendFilesButtonMainAsync() { await ChooseAndSendFiles(false); }
-            private async void sendFolderButtonMainAsync() { await ChooseAndSendFiles(true); }
+            private async void sendFilesButtonMainAsync() { await SendFileAsync(false); }
+            private async void sendFolderButtonMainAsync() { await SendFileAsync(true); }
 
-            private async void receiveFilesMainAsync(FileOffer offer)
+            private async void receiveFilesMainAsync(FileOutcome result)
             {
                 try
                 {
-                    FileOutcome result = await Task.Run(() => TransferFiles.ReceiveAccepted(Paths.TransferOffer(offer.OfferId), fileCancel.Token, SetStatus));
                     string what = result.Offer.RootFolder == null ? "Dateien" : "Ordner " + result.Offer.RootFolder;
                     // A result window appears only for offers the user was asked about.
                     if (result.Offer.UserPrompted)

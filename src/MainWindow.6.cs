@@ -20,7 +20,7 @@ namespace VelvoRo
             // attempt is running, from creation until the finally block clears it.
             if (fileCancel != null) return;
             if (!engine.Online) return;
-            Peer peer = manual ?? engine.Peers().FirstOrDefault(PeerReady);
+            Peer peer = manual ?? engine.Peers().FirstOrDefault(IsSelected);
             if (peer == null) { SetStatus("Bitte zuerst einen erreichbaren Teilnehmer auswählen."); return; }
             // dialogDepth counts the open modal dialogs. The finally block lowers it again and
             // drains the modal queue, even when the user cancels.
@@ -80,9 +80,8 @@ namespace VelvoRo
                     // the peer up again by id picks up its current entry. If the id is no longer
                     // listed, the old object is kept.
                     if (peer.Id != null) { var exact = engine.Peers().FirstOrDefault(candidate => candidate.Id == peer.Id); if (exact != null) peer = exact; }
-                    // Prepare runs on the thread pool so the form stays responsive. A compression
-                    // limit of 0 is passed when compression is turned off.
-                    prepared = await Task.Run(() => engine.Prepare(paths, folder, options.UseCompression ? options.CompressLimitMiB : 0L, fileCancel.Token));
+                    // Prepare runs on the thread pool so the form stays responsive.
+                    prepared = await Task.Run(() => TransferFiles.Prepare(paths ?? new[] { folder }, fileCancel.Token, delegate { }));
                     using (var offer = new Form())
                     {
                         offer.Text = "BelbeTra-Chat – " + (entireFolder ? "Ordner" : "Dateien") + " an " + peer.Name + " senden";
@@ -100,7 +99,7 @@ namespace VelvoRo
                     // The history entry is created only after the user confirms. A failure during
                     // preparation therefore leaves no entry behind, and the finally block saves
                     // history only when an entry exists.
-                    transfer = new Entry { Id = prepared.id, Peer = peer.Id, Name = peer.Name, Text = (prepared.RootFolder == null ? "Dateien senden:" : "Ordner senden: " + prepared.RootFolder) + "\r\n" + string.Join("\r\n", prepared.files.Select(item => item.name + "  (" + FormatSize(item.size) + ", " + item.status + ")")), Incoming = false, Time = DateTime.Now, State = "Wird gesendet" };
+                    transfer = new Entry { Id = prepared.id, Peer = peer.Id, Name = peer.Name, Text = (prepared.RootFolder == null ? "Dateien senden:" : "Ordner senden: " + prepared.RootFolder) + "\r\n" + string.Join("\r\n", prepared.files.Select(item => item.name + "  (" + TransferFiles.Size(item.size) + ")")), Incoming = false, Time = DateTime.Now, State = "Wird gesendet" };
                     entries.Add(transfer); SaveHistory(); Render();
                     await engine.SendFiles(peer, prepared, fileCancel.Token);
                     // Only reached after SendFiles returns without throwing. The entry's peer is
@@ -135,7 +134,7 @@ namespace VelvoRo
                 // only the last 2. This assumes prepared.files keeps the selection order. Folders
                 // are always resent whole.
                 if (!confirmed && !entireFolder && prepared != null && confirmedFiles > 0)
-                    paths = prepared.files.Skip(confirmedFiles).Select(item => item.path).ToArray();
+                    paths = prepared.files.Skip(confirmedFiles).Select(item => item.Source).ToArray();
                 // A retry is offered only while online. For files it also needs at least one path
                 // still left to send.
                 bool offerRetry = !confirmed && retryAllowed && engine.Online && (entireFolder || (paths != null && paths.Length > 0));
@@ -171,7 +170,7 @@ namespace VelvoRo
                     // A recording is finished and sent when the recorder's poll reports true or
                     // when 120000 ms (two minutes) have passed. The two-minute limit matches the
                     // status text.
-                    if (voiceRecorder.Poll() || voiceClock.ElapsedMilliseconds - recordStarted >= 120000L) await FinishVoice();
+                    if (voiceRecorder.Poll() || voiceClock.ElapsedMilliseconds - recordStarted >= 120000L) await StopVoiceRecordingForSendAsync();
                     return;
                 }
                 // A hold-to-record session starts only after the key has been held for the
@@ -184,7 +183,7 @@ namespace VelvoRo
         {
             // Toggling stops and sends a running recording. Toggling while a recording is still
             // starting aborts that start instead.
-            if (voiceRecorder != null) { await FinishVoice(); return; }
+            if (voiceRecorder != null) { await StopVoiceRecordingForSendAsync(); return; }
             if (voiceStarting) { CancelRecording(true); return; }
             await BeginVoice(false);
         }
@@ -192,7 +191,7 @@ namespace VelvoRo
         {
             if (voiceStarting || voiceRecorder != null || voiceSending) return;
             if (!VoiceEligible()) { SetStatus("Für die Aufnahme bitte das Chat-Hauptfenster aktivieren und online gehen."); return; }
-            Peer target = manual ?? engine.Peers().FirstOrDefault(item => item.Id == conversation);
+            Peer target = manual ?? engine.Peers().FirstOrDefault(item => item.Id == selected);
             if (target == null || string.IsNullOrEmpty(target.Id)) { output.Notice("Bitte zuerst einen erreichbaren Teilnehmer auswählen."); return; }
             // The target is copied so that later changes to the peer list cannot redirect the
             // recording.

@@ -155,3 +155,11 @@ namespace VelvoRo {
   }
  }
 }
+namespace VelvoRo {
+ static class TaskExtensions{
+  /// <summary>
+  /// Lets the task run on; a fault is observed so it never surfaces as an unobserved exception.
+  /// </summary>
+  public static void Ignore(this System.Threading.Tasks.Task task){task.ContinueWith(t=>{var ignored=t.Exception;},System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);}
+ }
+}

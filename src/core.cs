@@ -18,9 +18,12 @@ public class Options {
  public bool AutoTrustLocal = true, AutoCheckUpdates = true, AutoStart, Minimized, Speech = true, Braille = true, Tone = true, RingHotkey = true, ReceiveRing = true, VoiceHoldEnabled = true, VoiceAutoPlay = true, VoiceAnnounce = true, ReceiveVoice = true, VisualPreview, PeerSpeech, PeerBraille, PeerTones = true, VoiceAnnounceTarget, Offline;
  public int VoiceDelay = 2000, VoiceAnnouncementPause = 3000;
  public Dictionary<string,string> Trusted = new Dictionary<string,string>();
+ public bool TrustRequests = true;
+ public List<string> SkippedUpdates = new List<string>();
+ public string UpdateAddress = "https://updates.example/belbetra-chat/release.json";
 }
 public class Peer { public string Id, Name, Address; public int Port; public DateTime Seen; public override string ToString(){return Name + " (" + Address + ")" + (LastChat==""?" – noch kein Chat":" – " + LastChat);} public string LastChat = ""; }
-public class Entry { public string Id, Peer, Name, Text, State, VoiceFile; public bool Incoming, Ring, Unread; public DateTime Time; [ScriptIgnore] public int Epoch; }
+public class Entry { public string Id, Peer, Name, Text, State, VoiceFile, Kind; public bool Incoming, Ring, Unread; public DateTime Time; [ScriptIgnore] public int Epoch; }
 
 public static class Store {
  static readonly object AtomicWriteGate = new object();
