@@ -12,7 +12,9 @@ namespace VelvoRo
 	public static class WebViewRuntime
 	{
 	static bool registered;
-	static Task<CoreWebView2Environment> environment;
+	// Typed as Task, so that loading this class does not need the WebView2 assembly before Register
+	// has attached its resolver (Mono loads the types of static fields with the class).
+	static Task environment;
 
 	public static void Register()
 	{
@@ -36,7 +38,7 @@ namespace VelvoRo
 		{
 			// One shared environment task per process; a failed task stays cached and is returned
 			// to later callers.
-			return environment ?? (environment = CreateAsync());
+			return (Task<CoreWebView2Environment>)(environment ?? (environment = CreateAsync()));
 		}
 
 		static async Task<CoreWebView2Environment> CreateAsync()
