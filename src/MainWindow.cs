@@ -278,7 +278,7 @@ void Settings(){
    try{lock(options){options.Name=clean;foreach(Action step in save)step();}SaveOptions();}
    catch(Exception ex){MessageBox.Show(form,"Die Einstellungen konnten nicht gespeichert werden: "+ex.Message,"BelbeTra-Chat – Einstellungen");return;}
    try{Installation.ConfigureLaunchers(options,Application.ExecutablePath);}
-   catch(Exception ex){MessageBox.Show(form,"Eine Verknüpfung oder der Autostarteintrag konnte nicht aktualisiert werden: "+ex.Message,"BelbeTra-Chat – Einstellungen");}
+   catch(Exception ex){SetStatus("Einstellungen gespeichert. Eine Verknüpfung oder der Autostarteintrag konnte nicht aktualisiert werden: "+ex.Message);}
    form.DialogResult=DialogResult.OK;
   };
   Dialog(form);

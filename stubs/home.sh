@@ -1,6 +1,7 @@
 #!/bin/bash
 # Prepares a HOME for a run under Mono with the stand-ins: the kernel32 dllmap that Mono needs
-# and, in the folder the program is started from, the path at which the program looks for
+# ALSA's null device as the sound card (Mono's SoundPlayer waits for ever without a device) and,
+# in the folder the program is started from, the path at which the program looks for
 # PowerShell. Mono checks that a file of exactly the Windows name exists and then runs the one at
 # the path with slashes, so both are there. Prints the environment for `env`.
 set -euo pipefail
@@ -12,6 +13,7 @@ cat > "$home/.mono/config" <<CONFIG
   <dllmap dll="kernel32.dll" target="$stubs/lib/libkernel32.so"/>
 </configuration>
 CONFIG
+echo 'pcm.!default { type null }' > "$home/.asoundrc"
 ln -sf "$stubs/System32/WindowsPowerShell/v1.0/powershell.exe" "$home/run/System32/WindowsPowerShell/v1.0/powershell.exe"
 ln -sf "$stubs/System32/WindowsPowerShell/v1.0/powershell.exe" "$home/run/System32\\WindowsPowerShell\\v1.0\\powershell.exe"
 echo "HOME=$home MONO_IOMAP=all LD_LIBRARY_PATH=$stubs/lib BELBETRA_SPEECH_FILE=$home/Sprachausgabe.txt"
