@@ -12,12 +12,24 @@ namespace VelvoRo
 
         /// <summary>
         /// A mutex left behind by a process that ended without releasing it counts as acquired.
+        /// Where a named mutex does not reach other processes (Mono), an instance that still
+        /// answers "ping" on the pipe until the timeout keeps it taken.
         /// </summary>
         public static bool Acquire(Mutex mutex, int timeout)
         {
-            try { return mutex.WaitOne(timeout); }
-            catch (AbandonedMutexException) { return true; }
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            bool held;
+            try { held = mutex.WaitOne(timeout); }
+            catch (AbandonedMutexException) { held = true; }
+            while (held && Answers())
+            {
+                if (watch.ElapsedMilliseconds >= timeout) { mutex.ReleaseMutex(); return false; }
+                Thread.Sleep(100);
+            }
+            return held;
         }
+
+        static bool Answers() { return Send("ping", 300); }
 
         /// <summary>
         /// Asks the running instance to show its window. When it answers, this start ends; when it
@@ -31,19 +43,28 @@ namespace VelvoRo
             return Acquire(mutex, 5000);
         }
 
-        public static bool Send(string command)
+        /// <summary>
+        /// Tries again until the timeout, since the server is briefly away between two
+        /// connections.
+        /// </summary>
+        public static bool Send(string command, int timeout = 2000)
         {
-            try
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            do
             {
-                using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
+                try
                 {
-                    pipe.Connect(2000);
-                    var writer = new StreamWriter(pipe) { AutoFlush = true };
-                    writer.WriteLine(command);
-                    return new StreamReader(pipe).ReadLine() == "ok";
+                    using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
+                    {
+                        pipe.Connect(Math.Max(1, timeout - (int)watch.ElapsedMilliseconds));
+                        var writer = new StreamWriter(pipe) { AutoFlush = true };
+                        writer.WriteLine(command);
+                        if (new StreamReader(pipe).ReadLine() == "ok") return true;
+                    }
                 }
-            }
-            catch { return false; }
+                catch { Thread.Sleep(50); }
+            } while (watch.ElapsedMilliseconds < timeout);
+            return false;
         }
     }
 
