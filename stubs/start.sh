@@ -4,15 +4,15 @@
 # veth pair), each with its own HOME below $BELBETRA_RUN (default /tmp/belbetra-run), so the two
 # find each other and nothing leaves this machine. Needs root. Usage:
 #   bash stubs/start.sh [a|b|ab] [program arguments]     (default: ab, both)
-# Xvfb keeps running on $BELBETRA_DISPLAY (default :77) between runs, since the first start
-# installs the program and restarts it from there.
+# Xvfb (with the openbox window manager) keeps running on $BELBETRA_DISPLAY (default :77)
+# between runs, since the first start installs the program and restarts it from there.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 sides=${1:-ab}; shift || true
 run=${BELBETRA_RUN:-/tmp/belbetra-run}
 display=${BELBETRA_DISPLAY:-:77}
 [ -f "$root/src/bin/Debug/net48/BelbeTra-Chat.exe" ] || bash "$root/build.sh"
-[ -e "/tmp/.X11-unix/X${display#:}" ] || { Xvfb "$display" -screen 0 1280x900x24 -nolisten tcp >/dev/null 2>&1 & sleep 1; }
+[ -e "/tmp/.X11-unix/X${display#:}" ] || { Xvfb "$display" -screen 0 1280x900x24 -nolisten tcp >/dev/null 2>&1 & sleep 1; DISPLAY=$display openbox >/dev/null 2>&1 & }
 if ! ip netns list | grep -q '^belbetra-a'; then
   ip netns add belbetra-a
   ip netns add belbetra-b

@@ -56,10 +56,12 @@ namespace VelvoRo.Tests
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                if (watch.ElapsedMilliseconds > milliseconds) throw new TimeoutException("Bedingung nicht erfüllt.");
+                if (watch.ElapsedMilliseconds > milliseconds) throw new TimeoutException("Bedingung nicht erfüllt. " + Trace());
                 Thread.Sleep(50);
             }
         }
+
+        public static Func<string> Trace = () => "";
 
         public static string Speech => File.Exists(Environment.GetEnvironmentVariable("BELBETRA_SPEECH_FILE") ?? "") ? File.ReadAllText(Environment.GetEnvironmentVariable("BELBETRA_SPEECH_FILE")) : "";
     }
@@ -71,31 +73,34 @@ namespace VelvoRo.Tests
     sealed class Window : IDisposable
     {
         public readonly MainWindow Form;
-        readonly Thread thread;
 
-        public Window(Options options, X509Certificate2 certificate, bool show = true)
+        /// <summary>
+        /// One UI thread for all windows of the test run, as the program has one: WinForms under
+        /// Mono hands async continuations to the first UI thread it saw.
+        /// </summary>
+        static readonly Lazy<Control> uiThread = new Lazy<Control>(() =>
         {
-            MainWindow form = null;
+            Control host = null;
             var ready = new ManualResetEventSlim();
-            thread = new Thread(() =>
-            {
-                form = new MainWindow(options, certificate, !show, show, true);
-                form.HandleCreated += (s, e) => ready.Set();
-                if (!show) { IntPtr handle = form.Handle; }
-                Application.Run(form);
-            });
+            var thread = new Thread(() => { host = new Control(); IntPtr handle = host.Handle; ready.Set(); Application.Run(); });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            ready.Wait(20000);
-            Form = form;
+            ready.Wait();
+            return host;
+        });
+
+        public Window(Options options, X509Certificate2 certificate, bool show = true)
+        {
+            Form = (MainWindow)uiThread.Value.Invoke(new Func<MainWindow>(() => { var form = new MainWindow(options, certificate, !show, show, true); form.Show(); return form; }));
+            Support.Trace = () => { try { return "Status: " + Ui(() => Get<Label>("status").Text) + " Formulare: " + string.Join(", ", Ui(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToArray())); } catch (Exception e) { return e.Message; } };
             Support.WaitFor(() => Engine.Port != 0 || !Engine.Online);
         }
 
         public Engine Engine => Get<Engine>("engine");
 
-        public T Ui<T>(Func<T> action) { return (T)Form.Invoke(action); }
-        public void Ui(Action action) { Form.Invoke(action); }
+        public T Ui<T>(Func<T> action) { return (T)uiThread.Value.Invoke(action); }
+        public void Ui(Action action) { uiThread.Value.Invoke(action); }
 
         public T Get<T>(string field) { return (T)typeof(MainWindow).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Form); }
         public void Set(string field, object value) { Ui(() => typeof(MainWindow).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Form, value)); }
@@ -108,15 +113,18 @@ namespace VelvoRo.Tests
         /// <summary>Starts a method that opens a modal dialog without waiting for it.</summary>
         public void Start(string method, params object[] arguments)
         {
-            Form.BeginInvoke(new Action(() => typeof(MainWindow).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).First(m => m.Name == method && m.GetParameters().Length == arguments.Length).Invoke(Form, arguments)));
+            uiThread.Value.BeginInvoke(new Action(() => typeof(MainWindow).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).First(m => m.Name == method && m.GetParameters().Length == arguments.Length).Invoke(Form, arguments)));
         }
 
-        /// <summary>Waits for an open form whose title contains the text and acts on it on the UI thread.</summary>
-        public Form Answer(string title, Action<Form> action)
+        /// <summary>Waits for an open form whose title contains the text, or that matches, and acts on it on the UI thread.</summary>
+        public Form Answer(string title, Action<Form> action) { return Answer(f => f.Text.Contains(title), action); }
+
+        public Form Answer(Func<Form, bool> match, Action<Form> action)
         {
             Form found = null;
-            Support.WaitFor(() => (found = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.Contains(title) && f.Visible))) != null);
-            Ui(() => action(found));
+            Support.WaitFor(() => (found = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f)))) != null);
+            // Without waiting, since the action may open another modal dialog.
+            uiThread.Value.BeginInvoke(new Action(() => action(found)));
             return found;
         }
 
@@ -131,12 +139,14 @@ namespace VelvoRo.Tests
             return null;
         }
 
+        /// <summary>A message box: its title is the program's name, like the main window's.</summary>
+        public static bool MessageBox(Form form) { return form.Text.StartsWith("BelbeTra-Chat") && !(form is MainWindow) && Find<TextBox>(form) == null; }
+
         public static void Click(Form form, string text) { Find<Button>(form, b => b.Text.Replace("&", "").StartsWith(text)).PerformClick(); }
 
         public void Dispose()
         {
-            try { Ui(() => { typeof(MainWindow).GetMethod("Quit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, null); }); } catch { }
-            thread.Join(10000);
+            Ui(() => { typeof(MainWindow).GetMethod("Quit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, null); });
         }
     }
 }
