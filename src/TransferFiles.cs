@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net.Security;
 using System.Security.Cryptography;
 using System.Threading;
 
@@ -193,7 +192,7 @@ namespace VelvoRo
     {
         const int Part = 8000, MaximumParts = 512;
 
-        public static void Write(SslStream ssl, FileOffer offer, string name)
+        public static void Write(Stream ssl, FileOffer offer, string name)
         {
             offer.Name = name;
             string text = Store.Json(offer);
@@ -206,7 +205,7 @@ namespace VelvoRo
             }
         }
 
-        public static FileOffer Read(SslStream ssl, string sender, Dictionary<string, object> first)
+        public static FileOffer Read(Stream ssl, string sender, Dictionary<string, object> first)
         {
             int parts = Convert.ToInt32(first["parts"]);
             if (parts < 1 || parts > MaximumParts) throw new InvalidDataException("Ungültige Dateianfrage.");
