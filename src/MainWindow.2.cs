@@ -44,7 +44,7 @@ FormClosing+=delegate(object s,FormClosingEventArgs e){if(!quitting){e.Cancel=tr
 /// <summary>
 /// Ui posts without waiting and silently drops the call once the window is gone or has no handle.
 /// UiSync runs the action inline or blocks on Invoke, so any exception the action throws, including
-/// the ObjectDisposedException here, reaches the caller.
+/// the ObjectDisposedException here, reaches the caller (unwrapped where Invoke wraps it, as Mono does).
 /// </summary>
-void Ui(Action a){if(IsDisposed||!IsHandleCreated)return;try{BeginInvoke(a);}catch(InvalidOperationException){}}void UiSync(Action a){if(IsDisposed||!IsHandleCreated)throw new ObjectDisposedException("Fenster");if(InvokeRequired)Invoke(a);else a();}
+void Ui(Action a){if(IsDisposed||!IsHandleCreated)return;try{BeginInvoke(a);}catch(InvalidOperationException){}}void UiSync(Action a){if(IsDisposed||!IsHandleCreated)throw new ObjectDisposedException("Fenster");if(InvokeRequired)try{Invoke(a);}catch(System.Reflection.TargetInvocationException e){System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();}else a();}
 }}
