@@ -64,6 +64,24 @@ namespace VelvoRo
         }
 
         /// <summary>
+        /// The creation time as GetProcessTimes reports it, the source that WaitForParent compares
+        /// with; Process.StartTime may compute it another way (Mono estimates the boot time).
+        /// </summary>
+        private static long StartTicks(int pid)
+        {
+            const uint Query = 0x1000;
+            IntPtr process = OpenProcess(Query, false, pid);
+            try
+            {
+                long created, exited, kernel, user;
+                if (process == IntPtr.Zero || !GetProcessTimes(process, out created, out exited, out kernel, out user))
+                    throw new IOException("Die laufende Instanz konnte nicht geprüft werden.");
+                return DateTime.FromFileTimeUtc(created).Ticks;
+            }
+            finally { if (process != IntPtr.Zero) CloseHandle(process); }
+        }
+
+        /// <summary>
         /// Each stage is a fresh folder under Updates, named by a 32-digit GUID. Prepare and
         /// ReadJob accept only paths below Updates.
         /// </summary>
@@ -143,7 +161,7 @@ namespace VelvoRo
                 var job = new UpdateJob
                 {
                     Source = Path.GetFullPath(source), Envelope = release.Envelope,
-                    ParentId = current.Id, ParentStartUtcTicks = current.StartTime.ToUniversalTime().Ticks
+                    ParentId = current.Id, ParentStartUtcTicks = StartTicks(current.Id)
                 };
                 // ReadJob accepts only this file name, in the same folder as the source EXE.
                 string path = Path.Combine(folder, "Installation.json");

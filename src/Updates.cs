@@ -21,7 +21,11 @@ namespace VelvoRo
         public string version, notes, package, sha256, exe_sha256, url;
         public long size, exe_size;
         [ScriptIgnore] public string Envelope;
-        [ScriptIgnore] public string Version => version;
+        /// <summary>
+        /// The same value as version; the serializer matches names without regard to case, so it
+        /// may fill either.
+        /// </summary>
+        [ScriptIgnore] public string Version { get { return version; } set { version = value; } }
         [ScriptIgnore] public System.Version Number => Normalize(version);
 
         public bool NewerThan(string other) { return Number > Normalize(other); }

@@ -1,0 +1,112 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace VelvoRo.Tests
+{
+    public class UpdateTests
+    {
+        static string Root => Environment.GetEnvironmentVariable("BELBETRA_ROOT");
+        static string Program => Path.Combine(Root, "src", "bin", "Debug", "net48", "BelbeTra-Chat.exe");
+
+        /// <summary>A release text signed with the update stand-in's test key, as the server sends it.</summary>
+        public static string Envelope(string release)
+        {
+            var sign = new ProcessStartInfo("openssl", "dgst -sha256 -sign " + Path.Combine(Root, "stubs", "update-server", "test-signing-key.pem")) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var process = Process.Start(sign))
+            {
+                byte[] text = Encoding.UTF8.GetBytes(release);
+                process.StandardInput.BaseStream.Write(text, 0, text.Length);
+                process.StandardInput.Close();
+                var signature = new MemoryStream();
+                process.StandardOutput.BaseStream.CopyTo(signature);
+                process.WaitForExit();
+                return Store.Json(new { release = release, signature = Convert.ToBase64String(signature.ToArray()) });
+            }
+        }
+
+        static string Release(string version, byte[] program, string url = "")
+        {
+            string hash = BitConverter.ToString(SHA256.Create().ComputeHash(program)).Replace("-", "");
+            return Store.Json(new { version = version, notes = "Neu in " + version, package = "exe", url = url, size = program.Length, sha256 = hash, exe_size = program.Length, exe_sha256 = hash });
+        }
+
+        [Fact]
+        public void SignedReleaseIsReadAndATamperedOneRefused()
+        {
+            string release = Release("0.6.17", new byte[] { 1, 2, 3 });
+            ReleaseInfo info = Updates.Parse(Envelope(release), Updates.PublicKey());
+            Assert.Equal("0.6.17", info.version);
+            Assert.Equal("0.6.17", info.Version);
+            Assert.Equal(3, info.size);
+            Assert.Equal(new Version(0, 6, 17, 0), info.Number);
+            string forged = Envelope(release).Replace("0.6.17", "0.6.99");
+            Assert.Throws<CryptographicException>(() => Updates.Parse(forged, Updates.PublicKey()));
+        }
+
+        [Fact]
+        public void VersionsCompareByNumberNotByText()
+        {
+            Assert.Equal(ReleaseInfo.Normalize("0.6.16.0"), ReleaseInfo.Normalize("0.6.16"));
+            Assert.True(Updates.IsNewer("0.6.100", "0.6.16"));
+            Assert.False(Updates.IsNewer("0.6.16", "0.6.16"));
+            Assert.False(Updates.Parse(Envelope(Release("0.5.99", new byte[1])), Updates.PublicKey()).NewerThan(Updates.CurrentVersion));
+        }
+
+        [Fact]
+        public void DownloadIsVerifiedAgainstTheSignedSizeAndHash()
+        {
+            Support.NewRoot();
+            byte[] program = File.ReadAllBytes(Program);
+            var listener = new HttpListener();
+            int port = 18000 + new Random().Next(2000);
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            byte[] served = program;
+            var serving = new Thread(() =>
+            {
+                try
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        context.Response.ContentLength64 = served.Length;
+                        context.Response.OutputStream.Write(served, 0, served.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch { }
+            }) { IsBackground = true };
+            serving.Start();
+            try
+            {
+                ReleaseInfo release = Updates.Parse(Envelope(Release("0.6.16", program, "http://127.0.0.1:" + port + "/BelbeTra-Chat.exe")), Updates.PublicKey());
+                string exe = Updates.DownloadTo(release, SelfUpdate.NewStage(), CancellationToken.None, delegate { });
+                Assert.Equal(program, File.ReadAllBytes(exe));
+                served = (byte[])program.Clone();
+                served[served.Length - 1] ^= 1;
+                Assert.Throws<IOException>(() => Updates.DownloadTo(release, SelfUpdate.NewStage(), CancellationToken.None, delegate { }));
+                // The signed version must be the EXE's own: a valid build of another release is refused.
+                served = program;
+                ReleaseInfo other = Updates.Parse(Envelope(Release("0.6.17", program, "http://127.0.0.1:" + port + "/BelbeTra-Chat.exe")), Updates.PublicKey());
+                Assert.Throws<IOException>(() => Updates.DownloadTo(other, SelfUpdate.NewStage(), CancellationToken.None, delegate { }));
+            }
+            finally { listener.Stop(); }
+        }
+
+        [Fact]
+        public void JobOutsideTheUpdatesFolderIsRefused()
+        {
+            Support.NewRoot();
+            string outside = Path.Combine(Support.Folder(), "Installation.json");
+            File.WriteAllText(outside, Store.Json(new UpdateJob { Source = Program, ParentId = 1, ParentStartUtcTicks = 1 }));
+            var error = Assert.Throws<IOException>(() => SelfUpdate.Start(outside, new UpdateResume(), true));
+            Assert.Equal("Ungültiger Updateauftrag.", error.Message);
+        }
+    }
+}
