@@ -66,12 +66,7 @@ public partial class MainWindow : Form
                 // The offer opens the update dialog after six seconds, leaving the status
                 // announcement time to be read first.
                 startupUpdateOffer = new System.Windows.Forms.Timer { Interval = 6000, Enabled = true };
-                startupUpdateOffer.Tick += (s, e) =>
-                {
-                    startupUpdateHandled = true;
-                    startupUpdateOffer.Stop();
-                    OpenUpdates(release);
-                };
+                startupUpdateOffer.Tick += (s, e) => StartupUpdateOffer(release);
                 startupUpdateOffer.Start();
             });
         }
