@@ -97,6 +97,9 @@ namespace VelvoRo.Tests
             Support.WaitFor(() => Engine.Port != 0 || !Engine.Online);
         }
 
+        /// <summary>Runs on the UI thread that the windows share.</summary>
+        public static T OnUi<T>(Func<T> action) { return (T)uiThread.Value.Invoke(action); }
+
         public Engine Engine => Get<Engine>("engine");
 
         public T Ui<T>(Func<T> action) { return (T)uiThread.Value.Invoke(action); }

@@ -100,6 +100,21 @@ namespace VelvoRo.Tests
         }
 
         [Fact]
+        public void UpdateFormShowsTheNewVersionWithItsNotesOrThatNoneIsNewer()
+        {
+            foreach (string version in new[] { "0.6.17", "0.6.16" })
+            {
+                string envelope = Envelope(Release(version, new byte[1]));
+                UpdateForm form = Window.OnUi(() => { var shown = new UpdateForm(null, token => Updates.Parse(envelope, Updates.PublicKey()), (release, token, percent) => "", null, null); shown.Show(); return shown; });
+                Func<string> details = () => Window.OnUi(() => Window.Find<System.Windows.Forms.TextBox>(form).Text);
+                Support.WaitFor(() => !details().StartsWith("Bitte warten"));
+                if (version == "0.6.17") Assert.StartsWith("Update auf Version 0.6.17 installieren?\r\n\r\nNeu in 0.6.17", details());
+                else Assert.StartsWith("Es ist keine neuere Version verfügbar.", details());
+                Window.OnUi(() => { form.Close(); return 0; });
+            }
+        }
+
+        [Fact]
         public void JobOutsideTheUpdatesFolderIsRefused()
         {
             Support.NewRoot();
