@@ -111,6 +111,7 @@ namespace VelvoRo.Tests
                 window.Answer(Window.MessageBox, form => form.Close());
                 Assert.Null(window.Get<Peer>("manual"));
                 window.Ui(() => dialog.Close());
+                Support.WaitFor(() => !window.Ui(() => dialog.Visible));
             }
         }
 

@@ -142,8 +142,8 @@ namespace VelvoRo.Tests
             return null;
         }
 
-        /// <summary>A message box: its title is the program's name, like the main window's.</summary>
-        public static bool MessageBox(Form form) { return form.Text.StartsWith("BelbeTra-Chat") && !(form is MainWindow) && Find<TextBox>(form) == null; }
+        /// <summary>A message box (its title is the program's name, like the main window's).</summary>
+        public static bool MessageBox(Form form) { return form.GetType().Name == "MessageBoxForm"; }
 
         public static void Click(Form form, string text) { Find<Button>(form, b => b.Text.Replace("&", "").StartsWith(text)).PerformClick(); }
 

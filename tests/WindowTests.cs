@@ -19,7 +19,8 @@ namespace VelvoRo.Tests
             {
                 window.Start("Settings");
                 Form settings = window.Answer("Einstellungen", form => { Window.Find<TextBox>(form, box => box.AccessibleName == "Dein Name").Text = "  "; Window.Click(form, "OK"); });
-                window.Answer(form => form.Text.EndsWith("Einstellungen") && form != settings, form => form.Close());
+                window.Answer(Window.MessageBox, form => form.Close());
+                Support.WaitFor(() => window.Ui(() => Application.OpenForms.Cast<Form>().Count(form => form.Text.EndsWith("Einstellungen"))) == 1);
                 Assert.True(window.Ui(() => settings.Visible));
                 window.Ui(() =>
                 {

@@ -22,4 +22,4 @@ environment=$(bash stubs/home.sh "$work/home")
 runner=$(cat tests/bin/Debug/net48/runner.txt)
 cd "$work/home/run"
 ip netns exec "$namespace" env $environment DISPLAY="$display" BELBETRA_ROOT="$root" \
-  mono "$runner" "$root/tests/bin/Debug/net48/BelbeTra-Chat.Tests.dll" -noshadow -parallel none "$@"
+  mono "$runner" "$root/tests/bin/Debug/net48/BelbeTra-Chat.Tests.dll" -noshadow -appdomains denied -parallel none "$@"
