@@ -108,7 +108,7 @@ namespace VelvoRo.Tests
             {
                 window.Start("Manual");
                 Form dialog = window.Answer("Adresse verbinden", form => { Window.Find<TextBox>(form).Text = "10.0.0.1"; Window.Click(form, "Verbinden"); });
-                window.Answer(Window.MessageBox, form => form.Close());
+                window.DismissMessageBox();
                 Assert.Null(window.Get<Peer>("manual"));
                 window.Ui(() => dialog.Close());
                 Support.WaitFor(() => !window.Ui(() => dialog.Visible));

@@ -142,6 +142,21 @@ namespace VelvoRo.Tests
             return null;
         }
 
+        /// <summary>
+        /// Waits for a message box and answers it, again until it is gone: a box that is asked to
+        /// close before its modal loop runs stays open under Mono.
+        /// </summary>
+        public void DismissMessageBox()
+        {
+            Form box = Answer(MessageBox, form => { });
+            Support.WaitFor(() =>
+            {
+                uiThread.Value.BeginInvoke(new Action(() => { if (box.Visible) box.DialogResult = DialogResult.OK; }));
+                Thread.Sleep(200);
+                return !Ui(() => box.Visible);
+            });
+        }
+
         /// <summary>A message box (its title is the program's name, like the main window's).</summary>
         public static bool MessageBox(Form form) { return form.GetType().Name == "MessageBoxForm"; }
 

@@ -19,7 +19,7 @@ namespace VelvoRo.Tests
             {
                 window.Start("Settings");
                 Form settings = window.Answer("Einstellungen", form => { Window.Find<TextBox>(form, box => box.AccessibleName == "Dein Name").Text = "  "; Window.Click(form, "OK"); });
-                window.Answer(Window.MessageBox, form => form.Close());
+                window.DismissMessageBox();
                 Support.WaitFor(() => window.Ui(() => Application.OpenForms.Cast<Form>().Count(form => form.Text.EndsWith("Einstellungen"))) == 1);
                 Assert.True(window.Ui(() => settings.Visible));
                 window.Ui(() =>
