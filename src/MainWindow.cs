@@ -233,12 +233,12 @@ void Quit(){
  engine.Dispose();output.Dispose();tray.Visible=false;tray.Dispose();
  Close();
 }
-CheckBox Option(FlowLayoutPanel panel,List<Action> save,string text,bool value,Action<bool> store){
- var box=new CheckBox{Text=text,Checked=value,AutoSize=true};panel.Controls.Add(box);save.Add(()=>store(box.Checked));return box;
+void Option(FlowLayoutPanel panel,List<Action> save,string text,bool value,Action<bool> store){
+ var box=new CheckBox{Text=text,Checked=value,AutoSize=true};panel.Controls.Add(box);save.Add(()=>store(box.Checked));
 }
-ComboBox Choice(FlowLayoutPanel panel,List<Action> save,string text,string[] values,string value,Action<string> store){
+void Choice(FlowLayoutPanel panel,List<Action> save,string text,string[] values,string value,Action<string> store){
  var box=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=300,AccessibleName=text.Replace("&","")};box.Items.AddRange(values);box.SelectedItem=values.Contains(value)?value:values[0];
- panel.Controls.Add(new Label{Text=text,AutoSize=true});panel.Controls.Add(box);save.Add(()=>store((string)box.SelectedItem));return box;
+ panel.Controls.Add(new Label{Text=text,AutoSize=true});panel.Controls.Add(box);save.Add(()=>store((string)box.SelectedItem));
 }
 /// <summary>
 /// One control per option the help names. OK checks the name, applies every save step, writes
