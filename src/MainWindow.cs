@@ -122,7 +122,8 @@ bool ViewingConversation(string peer){return peer!=null&&peer==Conversation()&&V
 /// conversation loses its unread marks.
 /// </summary>
 void Render(){
- if(ViewingConversation(Conversation())&&entries.Any(x=>x.Peer==Conversation()&&x.Unread)){foreach(Entry x in entries.Where(x=>x.Peer==Conversation()))x.Unread=false;try{SaveHistory();}catch(Exception ex){SetStatus(ex.Message);}}
+ string peer=Conversation();
+ if(ViewingConversation(peer)&&entries.Any(x=>x.Peer==peer&&x.Unread)){foreach(Entry x in entries.Where(x=>x.Peer==peer))x.Unread=false;try{SaveHistory();}catch(Exception ex){SetStatus(ex.Message);}}
  RenderHistory();RefreshLastChats();UpdateSend();UpdateFileControls();UpdateUnread();
  connection.Text=connection.AccessibleName=engine.Online?"Offline schalten (F9)":"Online gehen (F9)";trayConnection.Text=engine.Online?"Offline schalten":"Online gehen";
 }
