@@ -77,9 +77,9 @@ int dialogDepth;bool modalScheduled;
 readonly Queue<Action> modalActions=new Queue<Action>();
 readonly VoiceHold voiceHold=new VoiceHold();
 /// <summary>
-/// A Stopwatch does not run until it is started and keeps its elapsed time until it is reset.
+/// A Stopwatch does not run until it is started, so the clock is created running; it keeps its elapsed time until it is reset.
 /// </summary>
-readonly Stopwatch voiceClock=new Stopwatch();
+readonly Stopwatch voiceClock=Stopwatch.StartNew();
 readonly System.Windows.Forms.Timer voiceTimer=new System.Windows.Forms.Timer{Interval=100};
 /// <summary>
 /// This source is also created once per window, so once cancelled it cannot be reset.

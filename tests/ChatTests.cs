@@ -11,7 +11,7 @@ namespace VelvoRo.Tests
 {
     public class ChatTests
     {
-        static byte[] Announcement(Engine engine, string name) { return Encoding.UTF8.GetBytes(Store.Json(new { protocol = "VelvoRo1", id = engine.Id, name = name, port = engine.Port, time = DateTime.UtcNow.Ticks })); }
+        internal static byte[] Announcement(Engine engine, string name) { return Encoding.UTF8.GetBytes(Store.Json(new { protocol = "VelvoRo1", id = engine.Id, name = name, port = engine.Port, time = DateTime.UtcNow.Ticks })); }
 
         static Engine Listening(string name, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, List<Entry> received)
         {

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace VelvoRo.Tests
@@ -27,6 +29,30 @@ namespace VelvoRo.Tests
             double seconds = VoiceData.Validate(new MemoryStream(wave));
             Assert.InRange(seconds, 0.5, 1.0);
             Assert.Equal(pcm.Take(wave.Length - 44), wave.Skip(44));
+        }
+
+        [Fact]
+        public void HoldingControlRecordsAndReleasingSendsToTheSelectedPeer()
+        {
+            Support.NewRoot();
+            string target = Support.Folder();
+            Options options = Support.Options("Anna");
+            options.VoiceDelay = 300;
+            using (var receiver = new Engine(Support.Options("Bernd"), Support.Second, false) { ApproveFiles = offer => target })
+            using (var window = new Window(options, Support.First))
+            {
+                receiver.Start();
+                window.Engine.Observe(ChatTests.Announcement(receiver, "Bernd"), IPAddress.Loopback);
+                Support.WaitFor(() => window.Ui(() => window.Get<ListBox>("people").Items.Count == 1 && window.Get<ListBox>("people").Items[0] is Peer));
+                window.Ui(() => window.Get<ListBox>("people").SelectedIndex = 0);
+                // The keyboard hook hands each key to VoiceKey; the voice timer starts the take once Control was held past VoiceDelay.
+                window.Call("VoiceKey", 162, true, false);
+                Support.WaitFor(() => window.Ui(() => window.Get<Label>("status").Text).StartsWith("Aufnahme läuft an Bernd. Strg loslassen: senden."));
+                Thread.Sleep(1000);
+                window.Call("VoiceKey", 162, false, false);
+                Support.WaitFor(() => window.Ui(() => window.Get<Label>("status").Text) == "Sprachnachricht an Bernd zugestellt.");
+                Assert.InRange(VoiceData.Validate(new MemoryStream(File.ReadAllBytes(Directory.GetFiles(target).Single()))), 0.5, 3.0);
+            }
         }
 
         [Fact]
