@@ -43,6 +43,7 @@ public partial class MainWindow : Form
 
     async void CheckStartupUpdate()
     {
+        if (!options.AutoCheckUpdates) return;
         try
         {
             // A build installed later must not silently take over this already

@@ -90,9 +90,9 @@ namespace VelvoRo.Tests
             return host;
         });
 
-        public Window(Options options, X509Certificate2 certificate, bool show = true)
+        public Window(Options options, X509Certificate2 certificate, bool show = true, bool startupUpdate = false)
         {
-            Form = (MainWindow)uiThread.Value.Invoke(new Func<MainWindow>(() => { var form = new MainWindow(options, certificate, !show, show, true); form.Show(); return form; }));
+            Form = (MainWindow)uiThread.Value.Invoke(new Func<MainWindow>(() => { var form = new MainWindow(options, certificate, !show, show, !startupUpdate); form.Show(); return form; }));
             Support.Trace = () => { try { return "Status: " + Ui(() => Get<Label>("status").Text) + " Formulare: " + string.Join(", ", Ui(() => Application.OpenForms.Cast<Form>().Select(f => f.Text).ToArray())); } catch (Exception e) { return e.Message; } };
             Support.WaitFor(() => Engine.Port != 0 || !Engine.Online);
         }

@@ -58,34 +58,41 @@ namespace VelvoRo.Tests
             Assert.False(Updates.Parse(Envelope(Release("0.5.99", new byte[1])), Updates.PublicKey()).NewerThan(Updates.CurrentVersion));
         }
 
-        [Fact]
-        public void DownloadIsVerifiedAgainstTheSignedSizeAndHash()
+        /// <summary>Serves what content gives for each request on 127.0.0.1 and returns the address.</summary>
+        static string Serve(HttpListener listener, Func<byte[]> content)
         {
-            Support.NewRoot();
-            byte[] program = File.ReadAllBytes(Program);
-            var listener = new HttpListener();
             int port = 18000 + new Random().Next(2000);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
-            byte[] served = program;
-            var serving = new Thread(() =>
+            new Thread(() =>
             {
                 try
                 {
                     while (listener.IsListening)
                     {
                         var context = listener.GetContext();
+                        byte[] served = content();
                         context.Response.ContentLength64 = served.Length;
                         context.Response.OutputStream.Write(served, 0, served.Length);
                         context.Response.Close();
                     }
                 }
                 catch { }
-            }) { IsBackground = true };
-            serving.Start();
+            }) { IsBackground = true }.Start();
+            return "http://127.0.0.1:" + port + "/";
+        }
+
+        [Fact]
+        public void DownloadIsVerifiedAgainstTheSignedSizeAndHash()
+        {
+            Support.NewRoot();
+            byte[] program = File.ReadAllBytes(Program);
+            var listener = new HttpListener();
+            byte[] served = program;
+            string address = Serve(listener, () => served);
             try
             {
-                ReleaseInfo release = Updates.Parse(Envelope(Release("0.6.16", program, "http://127.0.0.1:" + port + "/BelbeTra-Chat.exe")), Updates.PublicKey());
+                ReleaseInfo release = Updates.Parse(Envelope(Release("0.6.16", program, address + "BelbeTra-Chat.exe")), Updates.PublicKey());
                 string exe = Updates.DownloadTo(release, SelfUpdate.NewStage(), CancellationToken.None, delegate { });
                 Assert.Equal(program, File.ReadAllBytes(exe));
                 served = (byte[])program.Clone();
@@ -93,8 +100,40 @@ namespace VelvoRo.Tests
                 Assert.Throws<IOException>(() => Updates.DownloadTo(release, SelfUpdate.NewStage(), CancellationToken.None, delegate { }));
                 // The signed version must be the EXE's own: a valid build of another release is refused.
                 served = program;
-                ReleaseInfo other = Updates.Parse(Envelope(Release("0.6.17", program, "http://127.0.0.1:" + port + "/BelbeTra-Chat.exe")), Updates.PublicKey());
+                ReleaseInfo other = Updates.Parse(Envelope(Release("0.6.17", program, address + "BelbeTra-Chat.exe")), Updates.PublicKey());
                 Assert.Throws<IOException>(() => Updates.DownloadTo(other, SelfUpdate.NewStage(), CancellationToken.None, delegate { }));
+            }
+            finally { listener.Stop(); }
+        }
+
+        [Fact]
+        public void StartUpCheckAnnouncesANewerVersionOnlyWhenAutomaticChecksAreOn()
+        {
+            byte[] envelope = Encoding.UTF8.GetBytes(Envelope(Release("0.6.17", new byte[1])));
+            int requests = 0;
+            var listener = new HttpListener();
+            string address = Serve(listener, () => { Interlocked.Increment(ref requests); return envelope; });
+            try
+            {
+                foreach (bool automatic in new[] { true, false })
+                {
+                    Support.NewRoot();
+                    Options options = Support.Options("Anna");
+                    options.AutoCheckUpdates = automatic;
+                    options.UpdateAddress = address + "release.json";
+                    Store.Atomic("Einstellungen.json", Store.Json(options));
+                    using (var window = new Window(options, Support.First, startupUpdate: true))
+                    {
+                        Func<string> status = () => window.Ui(() => window.Get<System.Windows.Forms.Label>("status").Text);
+                        if (automatic) Support.WaitFor(() => status() == "Die BelbeTra-Chat Version 0.6.17 steht zum Download und zur Installation bereit.");
+                        else
+                        {
+                            Thread.Sleep(2000);
+                            Assert.DoesNotContain("0.6.17", status());
+                        }
+                    }
+                    Assert.Equal(1, requests);
+                }
             }
             finally { listener.Stop(); }
         }
