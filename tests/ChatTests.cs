@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -153,16 +154,23 @@ namespace VelvoRo.Tests
         [Fact]
         public void ReceivedRingIsShownAndStaysSilentWhenSwitchedOff()
         {
-            Support.NewRoot();
-            Options options = Support.Options("Bernd");
-            options.ReceiveRing = false;
-            using (var window = new Window(options, Support.Second))
-            using (var sender = new Engine(Support.Options("Anna"), Support.First, false))
+            // PhoneSignal notes when it last rang; a ring that is switched off leaves that unchanged.
+            FieldInfo rang = typeof(PhoneSignal).GetField("last", BindingFlags.Static | BindingFlags.NonPublic);
+            foreach (bool receiveRing in new[] { false, true })
             {
-                sender.Start();
-                sender.Send(new Peer { Address = "127.0.0.1", Port = window.Engine.Port }, new Entry { Id = Guid.NewGuid().ToString(), Text = "Telefonruf", Ring = true }).Wait(20000);
-                Support.WaitFor(() => window.Ui(() => window.Get<Label>("status").Text) == "Telefonruf von Anna empfangen.");
-                Assert.DoesNotContain("\"Unread\":true", File.ReadAllText(Path.Combine(Store.Root, "Nachrichten.json")));
+                Support.NewRoot();
+                Options options = Support.Options("Bernd");
+                options.ReceiveRing = receiveRing;
+                object before = rang.GetValue(null);
+                using (var window = new Window(options, Support.Second))
+                using (var sender = new Engine(Support.Options("Anna"), Support.First, false))
+                {
+                    sender.Start();
+                    sender.Send(new Peer { Address = "127.0.0.1", Port = window.Engine.Port }, new Entry { Id = Guid.NewGuid().ToString(), Text = "Telefonruf", Ring = true }).Wait(20000);
+                    Support.WaitFor(() => window.Ui(() => window.Get<Label>("status").Text) == "Telefonruf von Anna empfangen.");
+                    Assert.DoesNotContain("\"Unread\":true", File.ReadAllText(Path.Combine(Store.Root, "Nachrichten.json")));
+                    Assert.Equal(receiveRing, !before.Equals(rang.GetValue(null)));
+                }
             }
         }
     }

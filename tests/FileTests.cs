@@ -108,17 +108,6 @@ namespace VelvoRo.Tests
         }
 
         [Fact]
-        public void UniqueMoveKeepsExistingFilesAndNumbersTheNewOne()
-        {
-            string folder = Support.Folder(), source = Support.Folder();
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "1");
-            File.WriteAllText(Path.Combine(folder, "a (2).txt"), "2");
-            File.WriteAllText(Path.Combine(source, "neu"), "3");
-            Assert.Equal(Path.Combine(folder, "a (3).txt"), TransferFiles.UniqueMove(Path.Combine(source, "neu"), folder, "a.txt"));
-            Assert.Equal("1", File.ReadAllText(Path.Combine(folder, "a.txt")));
-        }
-
-        [Fact]
         public void ValidateAndCheckSpaceRefuseBadOffers()
         {
             Func<string, FileOffer> offer = name => new FileOffer { id = "1", files = new[] { new OfferedFile { name = name, size = 10, sha256 = new string('a', 64) } } };

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -150,6 +152,52 @@ namespace VelvoRo.Tests
                 if (version == "0.6.17") Assert.StartsWith("Update auf Version 0.6.17 installieren?\r\n\r\nNeu in 0.6.17", details());
                 else Assert.StartsWith("Es ist keine neuere Version verfügbar.", details());
                 Window.OnUi(() => { form.Close(); return 0; });
+            }
+        }
+
+        [Fact]
+        public void InstallKeepsThePreviousVersionAndRollsBackWhenTheLaunchFails()
+        {
+            string folder = Support.Folder();
+            var name = new AssemblyName("BelbeTra-Chat") { Version = new Version(0, 6, 17, 0) };
+            AssemblyBuilder emitted = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, folder);
+            emitted.DefineDynamicModule("BelbeTra-Chat", "BelbeTra-Chat.exe");
+            emitted.Save("BelbeTra-Chat.exe");
+            byte[] newer = File.ReadAllBytes(Path.Combine(folder, "BelbeTra-Chat.exe")), older = File.ReadAllBytes(Program);
+            ReleaseInfo release = Updates.Parse(Envelope(Release("0.6.17", newer)), Updates.PublicKey());
+            // The parent that Apply waits for has already ended.
+            var parent = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
+            parent.WaitForExit();
+            foreach (bool launched in new[] { true, false })
+            {
+                string root = Support.NewRoot(), target = Path.Combine(root, "App", "BelbeTra-Chat.exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.WriteAllBytes(target, older);
+                string source = Path.Combine(SelfUpdate.NewStage(), "BelbeTra-Chat.exe");
+                File.WriteAllBytes(source, newer);
+                string job = SelfUpdate.Prepare(source, release);
+                var written = Store.Parse<UpdateJob>(File.ReadAllText(job));
+                written.ParentId = parent.Id;
+                File.WriteAllText(job, Store.Json(written));
+                string arguments = null;
+                Action apply = () => SelfUpdate.Apply(job, root, Updates.PublicKey(), "belbetra-test-" + Guid.NewGuid().ToString("N"), (exe, line) =>
+                {
+                    arguments = line;
+                    if (!launched) throw new IOException("Start nicht bestätigt.");
+                });
+                if (launched)
+                {
+                    apply();
+                    Assert.Equal(newer, File.ReadAllBytes(target));
+                    Assert.Equal(older, File.ReadAllBytes(target + ".previous"));
+                    Assert.Equal("--resume-update --background --update-token " + written.Token, arguments);
+                }
+                else
+                {
+                    Assert.Equal("Start nicht bestätigt.", Assert.Throws<IOException>(apply).Message);
+                    Assert.Equal(older, File.ReadAllBytes(target));
+                    Assert.Equal(newer, File.ReadAllBytes(target + ".failed"));
+                }
             }
         }
 
