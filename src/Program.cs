@@ -213,11 +213,18 @@ namespace VelvoRo
             {
                 using(var key=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 {
-                    string command="\"" + executable + "\"";
+                    // The login start runs in the background, without prompts.
+                    string command="\"" + executable + "\" --background";
                     // The registry is written only when the stored command differs, which avoids a
                     // write on every start.
                     if((string)key.GetValue("BelbeTra-Chat")!=command) key.SetValue("BelbeTra-Chat",command);
                 }
+            }
+            else
+            {
+                // Switching the option off removes the login start again.
+                using(var key=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))
+                    if(key!=null) key.DeleteValue("BelbeTra-Chat",false);
             }
             string programs=Environment.GetFolderPath(Environment.SpecialFolder.Programs);
             WriteShortcut(Path.Combine(programs,"BelbeTra-Chat.lnk"),executable);

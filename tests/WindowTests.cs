@@ -15,7 +15,10 @@ namespace VelvoRo.Tests
         public void SettingsRefuseAnEmptyNameAndSaveTheChangedOptions()
         {
             Support.NewRoot();
-            using (var window = new Window(Support.Options("Anna"), Support.First))
+            Options options = Support.Options("Anna");
+            options.AutoStart = true;
+            using (var run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) run.SetValue("BelbeTra-Chat", "BelbeTra-Chat.exe --background");
+            using (var window = new Window(options, Support.First))
             {
                 window.Start("Settings");
                 Form settings = window.Answer("Einstellungen", form => { Window.Find<TextBox>(form, box => box.AccessibleName == "Dein Name").Text = "  "; Window.Click(form, "OK"); });
@@ -27,6 +30,7 @@ namespace VelvoRo.Tests
                     Window.Find<TextBox>(settings, box => box.AccessibleName == "Dein Name").Text = "Carla";
                     Window.Find<CheckBox>(settings, box => box.Text == "Telefonrufe empfangen").Checked = false;
                     Window.Find<CheckBox>(settings, box => box.Text == "Visuelle Nachrichtenvorschau einblenden").Checked = true;
+                    Window.Find<CheckBox>(settings, box => box.Text == "Mit Windows starten").Checked = false;
                     Window.Click(settings, "OK");
                 });
                 Support.WaitFor(() => !window.Ui(() => settings.Visible));
@@ -34,6 +38,7 @@ namespace VelvoRo.Tests
                 Assert.Equal("Carla", saved.Name);
                 Assert.False(saved.ReceiveRing);
                 Assert.True(saved.VisualPreview);
+                using (var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) Assert.Null(run.GetValue("BelbeTra-Chat"));
             }
         }
 
