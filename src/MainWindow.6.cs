@@ -102,9 +102,9 @@ namespace VelvoRo
                     transfer = new Entry { Id = prepared.id, Peer = peer.Id, Name = peer.Name, Text = (prepared.RootFolder == null ? "Dateien senden:" : "Ordner senden: " + prepared.RootFolder) + "\r\n" + string.Join("\r\n", prepared.files.Select(item => item.name + "  (" + TransferFiles.Size(item.size) + ")")), Incoming = false, Time = DateTime.Now, State = "Wird gesendet" };
                     entries.Add(transfer); SaveHistory(); Render();
                     await engine.SendFiles(peer, prepared, fileCancel.Token);
-                    // Only reached after SendFiles returns without throwing. The entry's peer is
-                    // then switched to the sender id that the transfer reports, which may differ
-                    // from the selected peer.
+                    // Only reached after SendFiles returns without throwing. SendFiles leaves in
+                    // Sender the fingerprint of the certificate the receiver presented, so the entry
+                    // is kept under the recipient's id, also when the selected peer had none yet.
                     transfer.Peer = prepared.Sender; transfer.State = "Zugestellt"; confirmed = true;
                     problem = prepared.RootFolder == null
                         ? prepared.files.Length + " Datei(en) vom Empfänger gespeichert und bestätigt."

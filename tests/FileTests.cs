@@ -41,7 +41,9 @@ namespace VelvoRo.Tests
             {
                 sender.Start();
                 var peer = new Peer { Address = "127.0.0.1", Port = receiver.Port };
-                Assert.Equal(2, sender.SendFiles(peer, TransferFiles.Prepare(new[] { first, second }, CancellationToken.None, delegate { }), CancellationToken.None).Result);
+                var offer = TransferFiles.Prepare(new[] { first, second }, CancellationToken.None, delegate { });
+                Assert.Equal(2, sender.SendFiles(peer, offer, CancellationToken.None).Result);
+                Assert.Equal(receiver.Id, offer.Sender);
                 Assert.Equal(File.ReadAllBytes(first), File.ReadAllBytes(Path.Combine(target, "eins.bin")));
                 Assert.Equal("alt", File.ReadAllText(Path.Combine(target, "zwei.txt")));
                 Assert.Equal(File.ReadAllBytes(second), File.ReadAllBytes(Path.Combine(target, "zwei (2).txt")));
