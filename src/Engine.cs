@@ -21,7 +21,7 @@ public class Engine : IDisposable {
  /// <summary>
  /// The expiry at the default interval of five seconds (see AnnounceLoop).
  /// </summary>
- public const int PEER_TIMEOUT_SECONDS=20;
+ public const int PeerTimeoutSeconds=20;
  readonly object gate=new object();
  readonly bool allowBroadcast;
  readonly Options options;

@@ -110,7 +110,7 @@ namespace VelvoRo {
   /// 162 and 163 are the Windows virtual key codes for left and right Control.
   /// </summary>
   int RingHotkeyKey() { return options.RingKeySide == "Links" ? 162 : 163; }
-  void RingFromHotkey(){Ui(() => ringPeers());}
+  void RingFromHotkey(){Ui(() => RingPeers());}
   void SettingsMenu(object s, EventArgs e){Settings();}
   void ManualMenu(object s, EventArgs e){Manual();}
   void DesktopMenu(object s, EventArgs e){CreateDesktopLink();}
@@ -119,7 +119,7 @@ namespace VelvoRo {
   void HelpMenu(object s, EventArgs e){Help();}
   void VersionsMenu(object s, EventArgs e){ShowVersionHistory();}
   void UpdatesMenu(object s, EventArgs e){OpenUpdates(null);}
-  async void RingButton(object s, EventArgs e) { await ringPeers(); }
+  async void RingButton(object s, EventArgs e) { await RingPeers(); }
   void PeopleChanged(object s, EventArgs e) {
    if (refreshing || people.SelectedItem is string) return;
    manual = null;
@@ -136,7 +136,7 @@ namespace VelvoRo {
   void OnlineClick(object s, EventArgs e) { SwitchOnline(); }
   void BringFront(object s, EventArgs e) { RestoreParticipants(); }
   void SettingsClick(object s, EventArgs e) { Restore(); Settings(); }
-  async void RingClick(object s, EventArgs e) { await ringPeers(); }
+  async void RingClick(object s, EventArgs e) { await RingPeers(); }
   void OnlineMenu(object s, EventArgs e) { SwitchOnline(); }
   void ExitClick(object s, EventArgs e) { Quit(); }
   void TrayDouble(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) RestoreParticipants(); }

@@ -16,7 +16,7 @@ namespace VelvoRo
         /// Any exception from the send counts as an unconfirmed ring instead of aborting the whole
         /// broadcast.
         /// </summary>
-        private async Task<bool> tryRingPeer(Peer p)
+        private async Task<bool> TryRingPeer(Peer p)
         {
             try
             {
@@ -35,7 +35,7 @@ namespace VelvoRo
                 return false;
             }
         }
-        private async Task ringPeers()
+        private async Task RingPeers()
         {
             // Ignore requests while a ring is in progress or within five seconds of the last one,
             // so repeated key presses do not flood peers.
@@ -48,7 +48,7 @@ namespace VelvoRo
 
             // Only peers seen within the engine timeout count as online; stale entries would lower
             // the confirmed count.
-            Peer[] peers = engine.Peers().Where(p => (DateTime.UtcNow - p.Seen).TotalSeconds <= VelvoRo.Engine.PEER_TIMEOUT_SECONDS).ToArray();
+            Peer[] peers = engine.Peers().Where(p => (DateTime.UtcNow - p.Seen).TotalSeconds <= Engine.PeerTimeoutSeconds).ToArray();
             if (peers.Length == 0)
             {
                 SetStatus("Keine Online-Teilnehmer für den Telefonruf gefunden.");
@@ -65,7 +65,7 @@ namespace VelvoRo
             {
                 // All peers are rung in parallel; each result is true only if its send completed
                 // without throwing.
-                bool[] results = await Task.WhenAll(peers.Select(tryRingPeer));
+                bool[] results = await Task.WhenAll(peers.Select(TryRingPeer));
                 SetStatus("Telefonruf: " + results.Count(v => v) + " von " + peers.Length + " PCs haben den Empfang bestätigt.");
             }
             finally
@@ -74,10 +74,10 @@ namespace VelvoRo
                 ringing = false;
             }
         }
-            private async void sendFilesButtonMainAsync() { await SendFileAsync(false); }
-            private async void sendFolderButtonMainAsync() { await SendFileAsync(true); }
+            private async void SendFiles() { await SendFileAsync(false); }
+            private async void SendFolder() { await SendFileAsync(true); }
 
-            private async void receiveFilesMainAsync(FileOutcome result)
+            private async void ShowReceiveResult(FileOutcome result)
             {
                 try
                 {

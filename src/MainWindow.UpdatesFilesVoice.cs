@@ -147,7 +147,7 @@ public partial class MainWindow : Form
         if (startupUpdateOffer != null) startupUpdateOffer.Dispose();
     }
 
-    async Task RingAll()
+    async Task ClearRingEntries()
     {
         // With a manual recipient only that peer is affected; otherwise all listed peers are,
         // taken as a snapshot because the loop changes entries.
@@ -477,7 +477,7 @@ public partial class MainWindow : Form
 
     void SetupResultDialogs()
     {
-        engine.FileResult += result => Ui(() => receiveFilesMainAsync(result));
+        engine.FileResult += result => Ui(() => ShowReceiveResult(result));
     }
 
     void VoiceStatus(string text)

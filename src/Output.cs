@@ -47,12 +47,12 @@ namespace VelvoRo {
         }
         private void SayRoutes(string text, bool speech, bool braille) {
             if(!speech && !braille) return;
-            bool jawsO = Process.GetProcessesByName("jfw").Length > 0;
-            bool nvdaO = false;
-            try { nvdaO = nvdaController_testIfRunning() == 0; } catch {}
+            bool jawsRunning = Process.GetProcessesByName("jfw").Length > 0;
+            bool nvdaRunning = false;
+            try { nvdaRunning = nvdaController_testIfRunning() == 0; } catch {}
 
             // The JAWS object is created lazily, only once the jfw process is seen, and then kept.
-            if(jawsO && jaws == null) {
+            if(jawsRunning && jaws == null) {
                 try {
                     Type jawsType = Type.GetTypeFromProgID("FreedomSci.JawsApi");
                     jaws = Activator.CreateInstance(jawsType);
@@ -62,12 +62,12 @@ namespace VelvoRo {
             bool spoken = false;
             // "Windows-Stimme" skips the screen readers, so only the SAPI voice below can speak.
             if(speech && options.Output != "Windows-Stimme") {
-                if(jawsO && jaws != null && (options.Output == "Automatisch" || options.Output == "JAWS")) {
+                if(jawsRunning && jaws != null && (options.Output == "Automatisch" || options.Output == "JAWS")) {
                     try { spoken = Convert.ToBoolean(jaws.SayString(text, false)); } catch {}
                 }
                 if(!spoken) {
                     // Fallback: JAWS ist nicht verfügbar oder soll nicht verwendet werden
-                    if(nvdaO && (options.Output == "Automatisch" || options.Output == "NVDA"))
+                    if(nvdaRunning && (options.Output == "Automatisch" || options.Output == "NVDA"))
                         try { spoken = nvdaController_speakText(text) == 0; } catch {}
                 }
             }
@@ -77,11 +77,11 @@ namespace VelvoRo {
                 try { sapi.Speak(text, 1); } catch {} // SVSFlagsAsync
             }
             if(braille) {
-                if(jawsO && jaws != null) {
+                if(jawsRunning && jaws != null) {
                     // Double quotes become single quotes and line breaks become spaces, because
                     // the text is placed inside a quoted JAWS script string.
                     try { jaws.RunFunction("BrailleString(\"" + text.Replace("\"", "'").Replace("\r", " ").Replace("\n", " ") + "\")"); } catch {}
-                } else if(nvdaO) try { nvdaController_brailleMessage(text); } catch {}
+                } else if(nvdaRunning) try { nvdaController_brailleMessage(text); } catch {}
             }
         }
         public void Dispose() {
@@ -107,12 +107,12 @@ namespace VelvoRo {
 	public async Task VoiceNotice(string text, System.Threading.CancellationToken token) {
 		if(disposed) return;
 		SayRoutes(text, true, options.Braille);
-		bool jawsO = options.Output != "Windows-Stimme" && options.Output != "NVDA" && Process.GetProcessesByName("jfw").Length > 0;
+		bool jawsRunning = options.Output != "Windows-Stimme" && options.Output != "NVDA" && Process.GetProcessesByName("jfw").Length > 0;
 		// When JAWS is running it is treated like NVDA, so the timed wait is used and the SAPI
 		// voice is not polled.
-		bool nvdaO = jawsO;
-		if(!nvdaO && options.Output != "Windows-Stimme" && options.Output != "JAWS") try { nvdaO = nvdaController_testIfRunning() == 0; } catch {}
-		if(nvdaO) {
+		bool nvdaRunning = jawsRunning;
+		if(!nvdaRunning && options.Output != "Windows-Stimme" && options.Output != "JAWS") try { nvdaRunning = nvdaController_testIfRunning() == 0; } catch {}
+		if(nvdaRunning) {
 			// Fixed wait scaled to the text, since this path has no completion signal: 95 ms per
 			// character plus 800 ms, capped at 15000 ms, but never below the configured pause.
 			// With 40 characters that is 4600 ms.

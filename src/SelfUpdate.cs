@@ -87,9 +87,9 @@ namespace VelvoRo
         /// </summary>
         public static string NewStage()
         {
-            string b = Path.Combine(Store.Root, "Updates", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(b);
-            return b;
+            string stage = Path.Combine(Store.Root, "Updates", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(stage);
+            return stage;
         }
 
         /// <summary>

@@ -27,10 +27,10 @@ namespace VelvoRo
 		AppDomain.CurrentDomain.AssemblyResolve += (s, e) => {
 			string name = new AssemblyName(e.Name).Name;
 			if (name != "Microsoft.Web.WebView2.Core" && name != "Microsoft.Web.WebView2.WinForms") return null;
-			using (Stream compressed = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+			using (Stream embedded = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
 			{
-				if (compressed == null) return null;
-				using (var result = new MemoryStream()) { compressed.CopyTo(result); return Assembly.Load(result.ToArray()); }
+				if (embedded == null) return null;
+				using (var result = new MemoryStream()) { embedded.CopyTo(result); return Assembly.Load(result.ToArray()); }
 			}
 		};
 	}

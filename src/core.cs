@@ -70,9 +70,9 @@ public static class Store {
    // replaced here; the user must restore the identity.
    throw new Exception("Der persönliche Verbindungsschlüssel fehlt oder ist abgelaufen. Bitte die bestehende Identität wiederherstellen; es wird kein Schlüssel unbemerkt ersetzt.");
   }
-  string pcmd = "$ErrorActionPreference='Stop'; $c=New-SelfSignedCertificate -Subject 'CN=BelbeTra-Chat' -FriendlyName 'BelbeTra-Chat' -CertStoreLocation Cert:\\CurrentUser\\My -KeyAlgorithm RSA -KeyLength 2048 -HashAlgorithm SHA256 -KeyExportPolicy NonExportable -NotAfter (Get-Date).AddYears(5) -Type Custom -KeyUsage DigitalSignature,KeyEncipherment -TextExtension @('2.5.29.37={text}1.3.6.1.5.5.7.3.1,1.3.6.1.5.5.7.3.2'); Write-Output $c.Thumbprint";
-  pcmd = "$ProgressPreference='SilentlyContinue'; Import-Module Microsoft.PowerShell.Security; " + pcmd;
-  var psi = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32\\WindowsPowerShell\\v1.0\\powershell.exe"), "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(pcmd))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+  string command = "$ErrorActionPreference='Stop'; $c=New-SelfSignedCertificate -Subject 'CN=BelbeTra-Chat' -FriendlyName 'BelbeTra-Chat' -CertStoreLocation Cert:\\CurrentUser\\My -KeyAlgorithm RSA -KeyLength 2048 -HashAlgorithm SHA256 -KeyExportPolicy NonExportable -NotAfter (Get-Date).AddYears(5) -Type Custom -KeyUsage DigitalSignature,KeyEncipherment -TextExtension @('2.5.29.37={text}1.3.6.1.5.5.7.3.1,1.3.6.1.5.5.7.3.2'); Write-Output $c.Thumbprint";
+  command = "$ProgressPreference='SilentlyContinue'; Import-Module Microsoft.PowerShell.Security; " + command;
+  var psi = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32\\WindowsPowerShell\\v1.0\\powershell.exe"), "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(command))) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
   // Pinning the module path to the built-in folder keeps user-installed modules from shadowing
   // New-SelfSignedCertificate.
   psi.EnvironmentVariables["PSModulePath"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32\\WindowsPowerShell\\v1.0\\Modules");

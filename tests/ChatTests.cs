@@ -142,10 +142,10 @@ namespace VelvoRo.Tests
             using (var window = new Window(Support.Options("Anna"), Support.First))
             {
                 window.Engine.Observe(Announcement(other, "Bernd"), IPAddress.Loopback);
-                window.Call("ringPeers");
+                window.Call("RingPeers");
                 Support.WaitFor(() => window.Ui(() => window.Get<Label>("status").Text).Contains("1 von 1 PCs"));
                 Assert.True(received.Single().Ring);
-                window.Call("ringPeers");
+                window.Call("RingPeers");
                 System.Threading.Thread.Sleep(1000);
                 Assert.Single(received);
             }

@@ -73,11 +73,11 @@ namespace VelvoRo.Tests
             using (var other = new Engine(Support.Options("Bernd"), Support.Second, false))
             {
                 own.Observe(Encoding.UTF8.GetBytes(Store.Json(new { protocol = "VelvoRo1", id = other.Id, name = "Bernd", port = 4000, time = DateTime.UtcNow.Ticks })), IPAddress.Loopback);
-                own.Peers()[0].Seen = DateTime.UtcNow.AddSeconds(-(Engine.PEER_TIMEOUT_SECONDS - 2));
+                own.Peers()[0].Seen = DateTime.UtcNow.AddSeconds(-(Engine.PeerTimeoutSeconds - 2));
                 own.Start();
                 System.Threading.Thread.Sleep(500);
                 Assert.Single(own.Peers());
-                own.Peers()[0].Seen = DateTime.UtcNow.AddSeconds(-(Engine.PEER_TIMEOUT_SECONDS + 1));
+                own.Peers()[0].Seen = DateTime.UtcNow.AddSeconds(-(Engine.PeerTimeoutSeconds + 1));
                 Support.WaitFor(() => own.Peers().Length == 0, 8000);
             }
         }
