@@ -103,7 +103,7 @@ namespace VelvoRo
 		}
 		void ShowReadableFallback(Exception error)
 		{
-			if (this.IsDisposed) return;
+			if (IsDisposed) return;
 			Page.Visible = false;
 			loading.Text = "Die HTML-Anzeige ist nicht verfügbar. Der vollständige Text wird angezeigt. Microsoft Edge WebView2 Runtime prüfen.";
 			TextBox box = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Text = plainText, AccessibleName = Text + " – Textansicht", TabIndex = 0 };

@@ -427,11 +427,10 @@ public class Engine : IDisposable {
    }
    if(!AcceptsEpoch(current))throw new IOException("Die Verbindung wurde beendet.");
    if(stage!=null){
-    string root=stage;
-    string destination=TransferFiles.CommitFolder(root,target,offer.RootFolder);
+    string destination=TransferFiles.CommitFolder(stage,target,offer.RootFolder);
     // Saved paths pointed into the stage folder; they are rebased onto the committed folder by
     // stripping the stage prefix and its separator.
-    for(int i=0;i<saved.Count;i++)saved[i]=Path.Combine(destination,saved[i].Substring(root.Length+1));
+    for(int i=0;i<saved.Count;i++)saved[i]=Path.Combine(destination,saved[i].Substring(stage.Length+1));
     target=destination;stage=null;
    }
    complete=true;lock(finishedFileOffers)finishedFileOffers.Add(sender+offer.id);

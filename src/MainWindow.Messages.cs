@@ -64,7 +64,7 @@ namespace VelvoRo {
    string peer = manual != null ? manual.Id : selected;
    // The array index matches the list box index, which the play, Enter and resend handlers rely
    // on.
-   Entry[] messages = this.entries.Where(x => x.Peer == peer && !string.IsNullOrEmpty(x.VoiceFile)).ToArray();
+   Entry[] messages = entries.Where(x => x.Peer == peer && !string.IsNullOrEmpty(x.VoiceFile)).ToArray();
    using(Form form = new Form {Text = "BelbeTra-Chat – Sprachnachrichten", Width = 800, Height = 500, StartPosition = FormStartPosition.CenterScreen})
    using(ListBox list = new ListBox {Dock = DockStyle.Fill, AccessibleName = "Sprachnachrichten"})
    using(FlowLayoutPanel panel = new FlowLayoutPanel {Dock = DockStyle.Bottom, Height = 85})

@@ -75,7 +75,7 @@ namespace VelvoRo
                 int confirmedFiles = 0;
                 try
                 {
-                    if (!engine.Online) throw new System.IO.IOException("Du bist offline. Bitte zuerst online gehen und den Versand erneut starten.");
+                    if (!engine.Online) throw new IOException("Du bist offline. Bitte zuerst online gehen und den Versand erneut starten.");
                     // The peer list may have been refreshed while the dialogs were open. Looking
                     // the peer up again by id picks up its current entry. If the id is no longer
                     // listed, the old object is kept.

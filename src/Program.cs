@@ -115,7 +115,7 @@ namespace VelvoRo
                         if(args.Any(a => a == "--resume-update")) form.ResumeAfterUpdate();
                         // Reading Handle forces the window handle to be created before the
                         // instance server starts accepting commands for this form.
-                        IntPtr bridgeHandle = form.Handle;
+                        _ = form.Handle;
                         using(new InstanceServer(Instances.PipeName, form.InstanceCommand))
                             Application.Run(form);
                     }

@@ -32,8 +32,8 @@ namespace VelvoRo
         /// </summary>
         private static void WaitForParent(UpdateJob job)
         {
-            const uint Sync = 0x00100000, Query = 0x1000, Synchronize = 0x00100000;
-            IntPtr parent = OpenProcess(Sync | Query | Synchronize, false, job.ParentId);
+            const uint Query = 0x1000, Synchronize = 0x00100000;
+            IntPtr parent = OpenProcess(Query | Synchronize, false, job.ParentId);
             if (parent == IntPtr.Zero)
             {
                 // Error 87 (invalid parameter) means no process with this id exists any more, so
@@ -355,7 +355,7 @@ namespace VelvoRo
                                 }
                                 catch (IOException) { }
                             }
-                            System.Threading.Thread.Sleep(50);
+                            Thread.Sleep(50);
                         }
                         throw new IOException("Die neue Version hat ihren erfolgreichen Start nicht bestätigt.");
                     }

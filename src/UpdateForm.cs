@@ -142,7 +142,7 @@ namespace VelvoRo
                 var envelope = await Task.Run(() => loader(release, cancellation.Token, p => reporter.Report(p)));
                 // The loader may return normally even though cancel was pressed meanwhile. Check
                 // here so nothing gets prepared after a cancel.
-                var token = cancellation.Token; token.ThrowIfCancellationRequested();
+                cancellation.Token.ThrowIfCancellationRequested();
                 // Laufende Übermittlung nicht zerreißen.
                 while (!canRestart())
                 {
