@@ -19,7 +19,8 @@ namespace VelvoRo {
 public class Engine : IDisposable {
  public const int DiscoveryPort=45871,MaximumFrame=65536;
  /// <summary>
- /// The expiry at the default interval of five seconds (see AnnounceLoop).
+ /// The floor of the peer expiry, which is the expiry at the default interval of five seconds
+ /// (see AnnounceLoop).
  /// </summary>
  public const int PeerTimeoutSeconds=20;
  readonly object gate=new object();
@@ -168,7 +169,7 @@ public class Engine : IDisposable {
    Announce();
    // Peers expire after three intervals plus five seconds, with a floor of 20 seconds; with an
    // interval of 5 seconds that is 20 seconds, with 10 seconds it is 35.
-   lock(gate){foreach(string id in peers.Where(p=>(DateTime.UtcNow-p.Value.Seen).TotalSeconds>Math.Max(20,options.Interval*3+5)).Select(p=>p.Key).ToArray())peers.Remove(id);}
+   lock(gate){foreach(string id in peers.Where(p=>(DateTime.UtcNow-p.Value.Seen).TotalSeconds>Math.Max(PeerTimeoutSeconds,options.Interval*3+5)).Select(p=>p.Key).ToArray())peers.Remove(id);}
    if(Changed!=null)Changed();
    // Sleeps in 100 ms steps so Dispose is noticed within a tenth of a second instead of after the
    // whole interval.

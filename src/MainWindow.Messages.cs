@@ -106,10 +106,7 @@ namespace VelvoRo {
   }
 
   bool RingHotkeyEnabled() { return options.RingHotkey; }
-  /// <summary>
-  /// 162 and 163 are the Windows virtual key codes for left and right Control.
-  /// </summary>
-  int RingHotkeyKey() { return options.RingKeySide == "Links" ? 162 : 163; }
+  int RingHotkeyKey() { return options.RingKeySide == "Links" ? (int)Keys.LControlKey : (int)Keys.RControlKey; }
   void RingFromHotkey(){Ui(() => RingPeers());}
   void SettingsMenu(object s, EventArgs e){Settings();}
   void ManualMenu(object s, EventArgs e){Manual();}

@@ -425,7 +425,7 @@ public partial class MainWindow : Form
     {
         try
         {
-            Dialog(new DocumentWindow(history ? "BelbeTra-Chat – Versionshistorie" : "BelbeTra-Chat – Anleitung und Hilfe – Version 0.6.16", history ? VersionHistoryText : HelpText, history));
+            Dialog(new DocumentWindow(history ? "BelbeTra-Chat – Versionshistorie" : "BelbeTra-Chat – Anleitung und Hilfe – Version " + AppInfo.Version, history ? VersionHistoryText : HelpText, history));
         }
         catch (Exception ex)
         {
@@ -566,8 +566,8 @@ public partial class MainWindow : Form
         if (voiceDisposed || injected) return;
         var possible = VoiceEligible() && options.VoiceHoldEnabled;
         voiceHold.Key(vk, down, voiceClock.ElapsedMilliseconds, possible, injected);
-        // Virtual key 27 is Escape; while recording or starting it discards the take.
-        if (vk == 27 && down && (voiceRecorder != null || voiceStarting)) { CancelRecording(true); return; }
+        // Escape discards the take while recording or starting.
+        if (vk == (int)Keys.Escape && down && (voiceRecorder != null || voiceStarting)) { CancelRecording(true); return; }
         if (!voiceByHold || (voiceRecorder == null && !voiceStarting)) return;
         if (voiceHold.Blocked) CancelRecording(true);
         else if (!voiceHold.Held)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 
 namespace VelvoRo
 {
@@ -13,11 +14,11 @@ namespace VelvoRo
     public class RingSequence
     {
         /// <summary>
-        /// lastFire starts at -10000, so the first sequence is outside the 5 s cooldown. 0xA3 is
-        /// the default key code.
+        /// lastFire starts at -10000, so the first sequence is outside the 5 s cooldown. Right
+        /// Control is the default key.
         /// </summary>
-        int taps; long first; bool held; long lastFire = -10000; int target = 0xA3;
-        public bool Key(int vk, bool down, long ms, bool enabled, bool injected, int selectedVk = 0xA3)
+        int taps; long first; bool held; long lastFire = -10000; int target = (int)Keys.RControlKey;
+        public bool Key(int vk, bool down, long ms, bool enabled, bool injected, int selectedVk = (int)Keys.RControlKey)
         {
             // Changing the selected key discards any partial count.
             if (target != selectedVk) { target = selectedVk; taps = 0; held = false; }

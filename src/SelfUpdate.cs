@@ -148,8 +148,8 @@ namespace VelvoRo
         public static string Prepare(string source, ReleaseInfo release)
         {
             var expected = Validate(source, release.Envelope, Updates.PublicKey());
-            // The literal is the running version. ConfirmStartup reports the same string.
-            if (!expected.NewerThan("0.6.16")) throw new IOException("Diese Version ist kein neueres Update.");
+            // An update must be newer than the running version, the one ConfirmStartup reports.
+            if (!expected.NewerThan(AppInfo.Version)) throw new IOException("Diese Version ist kein neueres Update.");
             string folder = Path.GetDirectoryName(Path.GetFullPath(source));
             // The trailing separator keeps a sibling folder whose name only begins with "Updates"
             // from passing the prefix test.
@@ -247,7 +247,7 @@ namespace VelvoRo
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string partial = path + ".tmp";
             File.WriteAllText(partial, Store.Json(new UpdateReady
-            { Version = "0.6.16", Pid = Process.GetCurrentProcess().Id }));
+            { Version = AppInfo.Version, Pid = Process.GetCurrentProcess().Id }));
             // File.Move kann auf Windows keine existierende Zieldatei ersetzen.
             // Bei Wiederholungen muss deshalb auch Replace greifen.
             if (File.Exists(path)) File.Replace(partial, path, path + ".previous", true);

@@ -52,7 +52,7 @@ namespace VelvoRo
             panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 30f));
             panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 65f));
             panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 60f));
-            panel.Controls.Add(new Label { Text = "Installierte Version: 0.6.16", Dock = DockStyle.Fill }, 0, 0);
+            panel.Controls.Add(new Label { Text = "Installierte Version: " + AppInfo.Version, Dock = DockStyle.Fill }, 0, 0);
             details.Multiline = true; details.ReadOnly = true; details.ScrollBars = ScrollBars.Vertical; details.Dock = DockStyle.Fill; details.AccessibleName = "Update und Neuerungen";
             panel.Controls.Add(details, 0, 1);
             progress.Dock = DockStyle.Fill; progress.AccessibleName = "Downloadfortschritt"; panel.Controls.Add(progress, 0, 2);
@@ -80,12 +80,12 @@ namespace VelvoRo
         {
             // A null release, such as one left by a failed check, counts as not newer and keeps
             // install disabled.
-            var newer = release != null && release.NewerThan("0.6.16");
+            var newer = release != null && release.NewerThan(AppInfo.Version);
             install.Enabled = newer;
             details.Text = newer
                 ? "Update auf Version " + release.version + " installieren?\r\n\r\n" + release.notes +
                   "\r\n\r\nNach Ja wird das Update im Hintergrund geladen und geprüft. Anschließend startet BelbeTra-Chat automatisch neu. Dein Entwurf bleibt erhalten. Laufende Übertragungen werden vorher abgeschlossen."
-                : "Es ist keine neuere Version verfügbar.\r\nInstallierte Version: 0.6.16";
+                : "Es ist keine neuere Version verfügbar.\r\nInstallierte Version: " + AppInfo.Version;
             status.Text = newer ? "Ja installiert das Update. Nein lässt die bisherige Version weiterlaufen." : "Updateprüfung abgeschlossen.";
             details.Focus();
         }

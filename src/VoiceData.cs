@@ -54,15 +54,12 @@ namespace VelvoRo {
  public class VoiceHold {
   readonly System.Collections.Generic.HashSet<int>keys=new System.Collections.Generic.HashSet<int>();
   long since;bool armed,fired,blocked;
-  /// <summary>
-  /// 162 and 163 are the left and right Control virtual-key codes.
-  /// </summary>
-  public bool Held=>keys.Contains(162)||keys.Contains(163);
+  public bool Held=>keys.Contains((int)Keys.LControlKey)||keys.Contains((int)Keys.RControlKey);
   public void Key(int vk,bool down,long now,bool eligible,bool injected){
    if(injected)return;
    // Auto-repeat key-downs are ignored so the hold timer is not restarted.
    if(down){if(!keys.Add(vk))return;}else keys.Remove(vk);
-   bool ctrl=vk==162||vk==163;
+   bool ctrl=vk==(int)Keys.LControlKey||vk==(int)Keys.RControlKey;
    // Any other key blocks the gesture until every Control key is released.
    if(!ctrl&&down){armed=false;blocked=true;}
    if(!Held){armed=fired=blocked=false;return;}
@@ -85,7 +82,7 @@ namespace VelvoRo {
   public void Cancel(){armed=false;blocked=Held;}
  }
  static class VoiceKeys{
-  public static bool AnyNonControl(this System.Collections.Generic.HashSet<int>keys){foreach(int k in keys)if(k!=162&&k!=163)return true;return false;}
+  public static bool AnyNonControl(this System.Collections.Generic.HashSet<int>keys){foreach(int k in keys)if(k!=(int)Keys.LControlKey&&k!=(int)Keys.RControlKey)return true;return false;}
  }
 
  public sealed class VoiceRecorder:IDisposable {
