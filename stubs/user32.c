@@ -1,7 +1,8 @@
 /* Stand-in for the low-level keyboard hook of Windows' user32.dll, for Linux/Mono. Without
    BELBETRA_KEY_FIFO it only registers the hook. With it, a thread reads lines "VK down" or
    "VK up" (VK as a decimal virtual key, "injected" may follow) from that FIFO and hands each to
-   the registered procedure as Windows would: nCode 0, wParam 256 (WM_KEYDOWN) or 257 (WM_KEYUP)
+   the registered procedure from that thread, not from the one that installed the hook as Windows
+   does: nCode 0, wParam 256 (WM_KEYDOWN) or 257 (WM_KEYUP)
    and a KBDLLHOOKSTRUCT with vkCode and flags (0x10 marks injected input). */
 #include <pthread.h>
 #include <stdint.h>

@@ -38,6 +38,10 @@ namespace VelvoRo.Tests
             string target = Support.Folder();
             Options options = Support.Options("Anna");
             options.VoiceDelay = 300;
+            // The user32 stand-in hands each key written to this FIFO to the hook from its own thread.
+            string keys = Path.Combine(Support.Folder(), "keys");
+            System.Diagnostics.Process.Start("mkfifo", keys).WaitForExit();
+            Environment.SetEnvironmentVariable("BELBETRA_KEY_FIFO", keys);
             using (var receiver = new Engine(Support.Options("Bernd"), Support.Second, false) { ApproveFiles = offer => target })
             using (var window = new Window(options, Support.First))
             {
@@ -46,10 +50,10 @@ namespace VelvoRo.Tests
                 Support.WaitFor(() => window.Ui(() => window.Get<ListBox>("people").Items.Count == 1 && window.Get<ListBox>("people").Items[0] is Peer));
                 window.Ui(() => window.Get<ListBox>("people").SelectedIndex = 0);
                 // The keyboard hook hands each key to VoiceKey; the voice timer starts the take once Control was held past VoiceDelay.
-                window.Call("VoiceKey", 162, true, false);
+                File.WriteAllText(keys, "162 down\n");
                 Support.WaitFor(() => window.Ui(() => window.Get<Label>("status").Text).StartsWith("Aufnahme läuft an Bernd. Strg loslassen: senden."));
                 Thread.Sleep(1000);
-                window.Call("VoiceKey", 162, false, false);
+                File.WriteAllText(keys, "162 up\n");
                 Support.WaitFor(() => window.Ui(() => window.Get<Label>("status").Text) == "Sprachnachricht an Bernd zugestellt.");
                 Assert.InRange(VoiceData.Validate(new MemoryStream(File.ReadAllBytes(Directory.GetFiles(target).Single()))), 0.5, 3.0);
             }
