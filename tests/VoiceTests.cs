@@ -40,7 +40,7 @@ namespace VelvoRo.Tests
             options.VoiceDelay = 300;
             // The user32 stand-in hands each key written to this FIFO to the hook from its own thread.
             string keys = Path.Combine(Support.Folder(), "keys");
-            System.Diagnostics.Process.Start("mkfifo", keys).WaitForExit();
+            Support.Run("mkfifo", keys);
             Environment.SetEnvironmentVariable("BELBETRA_KEY_FIFO", keys);
             using (var receiver = new Engine(Support.Options("Bernd"), Support.Second, false) { ApproveFiles = offer => target })
             using (var window = new Window(options, Support.First))
